@@ -1,0 +1,9 @@
+namespace MediaCoreNET
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class ConvertUtils
+    {
+    }
+}

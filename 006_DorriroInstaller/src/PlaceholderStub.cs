@@ -1,0 +1,6 @@
+namespace DorriroInstaller
+{
+    public class PlaceholderStub
+    {
+    }
+}
