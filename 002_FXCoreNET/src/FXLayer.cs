@@ -91,6 +91,7 @@ layer level without resource streaming and management.*/
         /// </summary>
         public unsafe String ScriptletID {
             get { return new String(FXCore.GetScriptletID(m_pLayer)); }
+            set { FXCore.SetScriptletID(m_pLayer, value); }
         }
 
         /// <summary>
@@ -98,6 +99,7 @@ layer level without resource streaming and management.*/
         /// </summary>
         public unsafe String ID {
             get { return new String(FXCore.GetLayerID(m_pLayer)); }
+            set { FXCore.SetLayerID(m_pLayer, value); }
         }
      
         /// <summary>

@@ -16,5 +16,9 @@ namespace FXCoreNET
         }
 
         internal unsafe IFXScriptletsLoader* _GetInternalObject() { return m_pScriptletsLoader; }
+
+        public unsafe void Load(string pattern, string group) { m_pScriptletsLoader->Load(pattern, group); }
+        public unsafe void Unload(string group) { m_pScriptletsLoader->Unload(group); }
+        public unsafe int GetScriptletsCount(string group) { return m_pScriptletsLoader->GetScriptletsCount(group); }
     }
 }

@@ -7,7 +7,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using FXCoreNET;
 
-namespace DorriroEffects
+namespace FXCoreNET
 {
     public struct SizePosData
     {
@@ -362,6 +362,11 @@ namespace DorriroEffects
             // Time 0 removes every key frame at or after 0, so this becomes the only non-negative
             // key.
             Anim.SetKeyFrame(sp, 0);
+        }
+
+        public void SetDefaultPinning(double dx, double dy, double height)
+        {
+            SetDesiredSizePos(dx, dy, height);
         }
     }
 

@@ -6,6 +6,9 @@ using System.Xml;
 using DorriroInstaller;
 using Xunit;
 
+// The tests share the program's data folder and Globals.Instance.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Dorriro.Tests
 {
     public class InstallerTests
