@@ -52,7 +52,7 @@ namespace Dorriro
         private ActorDialogViewModel vm = new ActorDialogViewModel();
 
         /// <summary>
-        /// DataContext is set before InitializeComponent, so the Friends list and the search text
+        /// DataContext is set before InitializeComponent, so the FilteredMembers list and the search text
         /// are bound to vm from the start.
         /// </summary>
         public ActorDialog(Casting casting)

@@ -1454,9 +1454,9 @@ namespace Dorriro {
             busy.Work += delegate() {
                 try {
                     string[] files = {
-                                     MyAppTempDir + "DorriRo.log",
+                                     MyAppTempDir + "dorriro.log",
                                      MyAppTempDir + "FXCoreNET.log",
-                                     MyAppTempDir + "DorriRo.log.bak",
+                                     MyAppTempDir + "dorriro.log.bak",
                                      MyAppTempDir + "FXCoreNET.log.bak",
                                  };
                     BugsSubmit.Instance.SubmitFiles("DorriRo Log Files", files);

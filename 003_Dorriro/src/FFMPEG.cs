@@ -399,8 +399,8 @@ namespace Dorriro
                 processStartInfo.UseShellExecute = false;
                 processStartInfo.ErrorDialog = false;
                 // -c copy joins the streams without re-encoding, so the clips need matching codecs
-                // and parameters.
-                processStartInfo.Arguments = string.Format("-f concat -y -i \"{0}\" -c copy \"{1}\"", tempFile, outputFile);
+                // and parameters. -safe 0 lets the list name absolute paths.
+                processStartInfo.Arguments = string.Format("-f concat -safe 0 -y -i \"{0}\" -c copy \"{1}\"", tempFile, outputFile);
                 Trace.WriteLine("arguments: " + processStartInfo.Arguments);
 
                 processStartInfo.CreateNoWindow = true;

@@ -300,61 +300,6 @@ namespace SeldaDex
 
 		#region "Load"
 
-		// Loading child file, where the data is stored as an element
-		public static Story Load(XElement node, String storiesFolder)
-		{
-			// Returns null when the story file or its thumbnail is missing. The file attribute is
-			// required, and storiesFolder is joined by plain concatenation, so it must end with a
-			// separator.
-			Story story = new Story();
-
-			if (node.Attribute("image") != null)
-			{
-				story.ThumbFile = storiesFolder + node.Attribute("image").Value;
-			}
-
-			String fnm = node.Attribute("file").Value;
-			var xmlFileName = storiesFolder + fnm;
-
-			if (!File.Exists(xmlFileName))
-			{
-				Trace.Write("File does not exists: " + xmlFileName);
-				return null;
-			}
-
-			story.FileName = fnm;
-			story.FileID = StoryCheck.StripExtension(fnm);
-
-			// Without an image attribute, a .png path built from the story file name is tried.
-			if (story.ThumbFile == null)
-			{
-				story.ThumbFile = StoryCheck.StripExtension(xmlFileName) + ".png";
-			}
-
-			if (!File.Exists(story.ThumbFile))
-			{
-				Trace.Write("File does not exists: " + story.ThumbFile);
-				return null;
-			}
-
-            story.Thumbnail = ImageUtils.LoadImage(story.ThumbFile);
-			
-			story.LoadSimpleDetails(storiesFolder, xmlFileName);
-			return story;
-		}
-
-		/// <summary>
-		/// Loads the retold file like any story and links it to baseStory. Its scenes and
-		/// characters come later from LoadRetoldDetails.
-		/// </summary>
-		public static Story LoadRetold(XElement node, String storiesFolder, Story baseStory)
-		{
-			Story retoldStory = Story.Load(node, storiesFolder);
-			retoldStory.IsRetold = true;
-			retoldStory.BaseStory = baseStory;
-			return retoldStory;
-		}
-
 		/// <summary>
 		/// Compares dot-separated numeric parts from the left, and the first differing part
 		/// decides, so "1.10" is newer than "1.9". When the shared parts are equal, the longer

@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace MediaCoreNET
@@ -142,8 +144,8 @@ namespace MediaCoreNET
         }
         
         /// <summary>
-        /// Frame and FileName are managed-only state; Reset clears Frame but FileName and
-        /// ModifiedTime are never assigned here.
+        /// Frame and FileName are managed-only state; Reset clears Frame, and GetInfo and SetInfo
+        /// assign FileName and ModifiedTime.
         /// </summary>
         public Bitmap Frame
         {
@@ -173,6 +175,38 @@ namespace MediaCoreNET
             }
         }
         
+        // Reads the file's streams (and its frame at frameTime); false when the file cannot be read.
+        unsafe public bool GetInfo(string file, bool loadFrame, double frameTime)
+        {
+            Reset();
+            fileName = file;
+            modifiedTime = File.GetLastWriteTimeUtc(file);
+            int hRes;
+            fixed (char* pFile = file)
+            {
+                hRes = m_pClipInfo->GetInfo(pFile);
+            }
+            if (hRes >= 0 && loadFrame && HasVideo)
+            {
+                Bitmap bmp = new Bitmap(Width, Height, PixelFormat.Format24bppRgb);
+                BitmapData data = bmp.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, bmp.PixelFormat);
+                int hFrame = m_pClipInfo->GetFrame(frameTime, (byte*)data.Scan0, data.Stride);
+                bmp.UnlockBits(data);
+                frame = hFrame >= 0 ? bmp : null;
+            }
+            return hRes >= 0;
+        }
+
+        // Takes a just recorded file's length as given, without reading the file.
+        unsafe public void SetInfo(string file, double duration)
+        {
+            fileName = file;
+            modifiedTime = File.GetLastWriteTimeUtc(file);
+            frame = null;
+            m_pClipInfo->videoDuration = duration;
+            m_pClipInfo->audioDuration = duration;
+        }
+
         /// <summary>
         /// Clears the native fields and drops the cached frame bitmap without disposing it.
         /// </summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace MediaCoreNET
 {
@@ -36,6 +37,46 @@ namespace MediaCoreNET
             }
         }
 
+        unsafe public GraphBuilderNET(DevicesManagerNET devicesManager)
+        {
+            m_pGraphBuilder = (GraphBuilder*)Marshal.AllocHGlobal(sizeof(GraphBuilder));
+            m_pGraphBuilder->ctor(devicesManager._GetInternalObject());
+        }
+
+        unsafe public void SetProfileFile(string fileName)
+        {
+            fixed (char* pFile = fileName)
+            {
+                m_pGraphBuilder->SetProfileFile(pFile);
+            }
+        }
+
+        unsafe public void SetVideoDevice(string name)
+        {
+            int hRes;
+            fixed (char* pName = name)
+            {
+                hRes = m_pGraphBuilder->SetVideoDevice(pName);
+            }
+            if (hRes < 0)
+            {
+                throw new Exception("Failed to set video device " + name);
+            }
+        }
+
+        unsafe public void SetAudioDevice(string name)
+        {
+            int hRes;
+            fixed (char* pName = name)
+            {
+                hRes = m_pGraphBuilder->SetAudioDevice(pName);
+            }
+            if (hRes < 0)
+            {
+                throw new Exception("Failed to set audio device " + name);
+            }
+        }
+
         unsafe public void SetEffectEngine(FXCoreNET.FXEngine engine)
         {
             mEngine = engine;
@@ -62,6 +103,19 @@ namespace MediaCoreNET
             }
         }
         
+        unsafe public void BuildCaptureGraphVirtualCam(int width, int height, string outputFile)
+        {
+            int hRes;
+            fixed (char* pFile = outputFile)
+            {
+                hRes = m_pGraphBuilder->BuildCaptureGraphVirtualCam(width, height, pFile);
+            }
+            if (hRes < 0)
+            {
+                throw new Exception("Failed to build capture graph " + hRes);
+            }
+        }
+
         unsafe public void BuildAudioGraph()
         {
             int hRes = m_pGraphBuilder->BuildAudioGraph();

@@ -389,8 +389,8 @@ namespace MediaCoreNET
         }
         
         /// <summary>
-        /// Returns a field that this class never assigns; use GetTotalTime for the timeline length
-        /// in seconds.
+        /// Timeline length in seconds when the graph was last built; GetTotalTime gives the length
+        /// now.
         /// </summary>
         public double GetDuration()
         {

@@ -129,7 +129,7 @@ namespace Dorriro.Controllers
         /// </summary>
         public void AddClipToTimeline(PublishScene scene)
         {
-            if (scene.Type == SceneType.CastingScene)
+            if (scene.Type == SceneType.Casting)
             {
                 // The trimmed source is capped to CastingEffectTime, then stretched to fill it.
                 // Example: 4 s of source with the default 6 s gives ScaleTime 1.5; 9 s of source
@@ -144,7 +144,7 @@ namespace Dorriro.Controllers
                 // the stretched video.
                 scene.ScaleTime = CastingEffectTime / sourceDuration;
             }
-            else if (scene.Type == SceneType.VideoClip)
+            else if (scene.Type == SceneType.Story)
             {
                 // The clip is cut at the last face time when the video runs more than half a
                 // second past it, so no frozen tail follows the performance. Example: a 12 s video
@@ -268,7 +268,7 @@ namespace Dorriro.Controllers
                     {
                         timelineBuilder.SetBackgroundMusic(0, app.CurrentProject.Story.BackgroundMusic, 0, pscene.StartTime, pscene.StartTime + 5, true, 1, true);
                     }
-                    if (pscene.Type == SceneType.VideoClip && pscene.ProjectScene.Scene.MusicFile != "")
+                    if (pscene.Type == SceneType.Story && pscene.ProjectScene.Scene.MusicFile != "")
                     {
                         if (musicChunkStart == -1)
                         {
@@ -282,7 +282,7 @@ namespace Dorriro.Controllers
                         if (i + 1 < pscenes.Count)
                         {
                             var nextPScene = pscenes[i + 1];
-                            if (nextPScene.Type == SceneType.VideoClip && nextPScene.ProjectScene.Scene.MusicFile == pscene.ProjectScene.Scene.MusicFile)
+                            if (nextPScene.Type == SceneType.Story && nextPScene.ProjectScene.Scene.MusicFile == pscene.ProjectScene.Scene.MusicFile)
                             {
                                 applyChunkMusicIfHasContinue = false;
                             }
@@ -328,7 +328,7 @@ namespace Dorriro.Controllers
             double musicStop = timelineBuilder.GetTotalTime();
             foreach (var pscene in pscenes)
             {
-                if (pscene.Type == SceneType.Closing || pscene.Type == SceneType.CastingScene || pscene.Type == SceneType.CreditsIntro)
+                if (pscene.Type == SceneType.Closing || pscene.Type == SceneType.Casting || pscene.Type == SceneType.CreditsIntro)
                 {
                     if (pscene.StartTime < musicStart)
                     {
@@ -417,7 +417,7 @@ namespace Dorriro.Controllers
         {
             // Scenes with a recorded face get their scene scriptlet and face playback. All other
             // scenes start from the webcam scriptlet.
-            if ((scene.Type == SceneType.VideoClip || scene.Type == SceneType.CastingScene) && scene.ProjectScene.Scene != null)
+            if ((scene.Type == SceneType.Story || scene.Type == SceneType.Casting) && scene.ProjectScene.Scene != null)
             {
                 engine.ApplyScriptlet(scene.ProjectScene.Scene.ScriptID);
                 engine.EnableFacePlaybackMode(true);
@@ -443,7 +443,7 @@ namespace Dorriro.Controllers
                 face.IsEnabled = true;
                 
                 // Only casting scenes are stretched.
-                if (scene.Type == SceneType.CastingScene && scene.ScaleTime > 0)
+                if (scene.Type == SceneType.Casting && scene.ScaleTime > 0)
                 {
                     face.ScaleTime = scene.ScaleTime;
                 }
@@ -454,7 +454,7 @@ namespace Dorriro.Controllers
                 engine.ApplyScriptlet("app/webcam.scriptlet");
             }
 
-            if (scene.Type == SceneType.VideoClip)
+            if (scene.Type == SceneType.Story)
             {
                 // Story text is set only when a layout scriptlet is given. A failing layout is
                 // logged, and the text is still set if its layer exists.
@@ -495,7 +495,7 @@ namespace Dorriro.Controllers
                     }
                 }
             }
-            else if (scene.Type == SceneType.CastingScene)
+            else if (scene.Type == SceneType.Casting)
             {
                 // When one scene is both first and last, the last-scene script wins because it is
                 // checked second.

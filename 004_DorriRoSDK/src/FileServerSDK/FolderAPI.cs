@@ -1,5 +1,9 @@
 using System;
-
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using FileServerSDK.Models;
 using DorriRo_SDK;
 
@@ -18,5 +22,25 @@ namespace FileServerSDK
             }
         }
 
+        /// <summary>
+        /// Lists the folder's files, one entry per name. Throws when the reply is not "ok".
+        /// </summary>
+        public List<RemoteFile> GetListOfFiles(string folderGuid)
+        {
+            string url = AddAuthentication(string.Format("{0}/folders/{1}/files", serverUrl, folderGuid));
+            // Dates are kept as text so created_time is read exactly, as UTC.
+            JObject root = JsonConvert.DeserializeObject<JObject>(NetworkUtils.ReadPage(url).ReadToEnd(),
+                new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+            if (root["status"].ToString() != "ok")
+            {
+                throw new Exception("GetListOfFiles failed, error " + root["error"].ToString());
+            }
+            return root["files"].Select(f => new RemoteFile()
+            {
+                Name = (string)f["name"],
+                GUID = (string)f["GUID"],
+                CreatedTime = DateTime.ParseExact((string)f["created_time"], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
+            }).ToList();
+        }
     }
 }

@@ -527,7 +527,8 @@ namespace SeldaDex
 
         /// <summary>
         /// Publish order is: dedication, intro, story intro, each recorded scene followed by its
-        /// cut scenes with the same index, story closing, casting credits, reflection, closing.
+        /// cut scenes with the same index, story closing, credits intro, casting credits, reflection,
+        /// closing.
         /// Call SelectCastingScenes first so that castings have scenes.
         /// </summary>
         public void PreparePublishScenes(bool dedicationPage, bool reflectionPage)
@@ -573,6 +574,8 @@ namespace SeldaDex
             {
                 publishScenes.Add(new PublishScene(StoryClosingScene, SceneType.StoryClosing,Story));
             }
+
+            publishScenes.Add(new PublishScene(null, SceneType.CreditsIntro, Story));
 
             // lastCastingScene is not reset here. When no casting has a scene, it keeps the value
             // from an earlier call.
@@ -835,7 +838,7 @@ namespace SeldaDex
                             System.Diagnostics.Trace.WriteLine(ex.ToString());
                         }
 
-                        scene.Thumbnail = DorriRo_SDK.ImageUtils.LoadImage(scene.ThumbFileName);
+                        scene.Thumbnail = ImageUtils.LoadImage(scene.ThumbFileName);
                     }
                 }
             }

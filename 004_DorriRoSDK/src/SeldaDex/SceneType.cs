@@ -16,6 +16,7 @@ namespace SeldaDex
         StoryIntro,
         StoryClosing,
         Reflection,
-        Closing
+        Closing,
+        CreditsIntro
     }
 }

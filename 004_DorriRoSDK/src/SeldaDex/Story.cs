@@ -18,7 +18,7 @@ namespace SeldaDex
     /// Describes one story: its metadata, characters, scenes and media paths. Set Url first,
     /// because it derives the file names and StoryFolder that every load step builds paths from.
     /// </summary>
-    public class Story : System.ComponentModel.INotifyPropertyChanged
+    public partial class Story : System.ComponentModel.INotifyPropertyChanged
     {        
         #region INotifyPropertyChanged methods
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;

@@ -1,0 +1,14 @@
+namespace MediaCoreNET
+{
+    public enum GraphState
+    {
+        Stopped,
+        Paused,
+        Running
+    }
+
+    enum PropPages
+    {
+        Video
+    }
+}

@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Xml.Linq;
+using DorriRo_SDK;
+using FileServerSDK;
+using SeldaDex;
+
+namespace Dorriro.Controllers
+{
+    /// <summary>
+    /// Joins the server's shared projects with the local ones, and downloads or syncs a shared
+    /// project's files for the user.
+    /// </summary>
+    public class RemoteProjectManager
+    {
+        /// <summary>
+        /// A local project with the same remote ID gets that RemoteProject instance; any other
+        /// remote project is listed as a not yet downloaded Project.
+        /// </summary>
+        public void MergeList(BindingList<Project> projects, List<RemoteProject> remoteProjects)
+        {
+            foreach (RemoteProject rp in remoteProjects)
+            {
+                Project project = projects.Where(p => p.RemoteProjectID == rp.ProjectID).FirstOrDefault();
+                if (project == null)
+                {
+                    projects.Add(Project.FromRemote(rp));
+                }
+                else
+                {
+                    project.RemoteProject = rp;
+                    rp.IsDownloaded = project.IsDownloaded;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Fetches the casting, downloads the clips into a new folder under the save path, writes
+        /// the project file and loads it. Returns null on failure.
+        /// </summary>
+        public Project DownloadRemoteProject(RemoteProject rp, Story story, Window owner)
+        {
+            try
+            {
+                ProjectAPI api = new ProjectAPI(Account.Instance.UserName, Account.Instance.Password);
+                api.GetProjectDetails(rp);
+
+                string savePath = Properties.Settings.Default.SavePath;
+                if (!savePath.EndsWith("\\"))
+                {
+                    savePath += "\\";
+                }
+                // A folder holding another project of the same name is left alone.
+                string folder = savePath + rp.Name + "\\";
+                for (int i = 2; File.Exists(folder + "project.moo-p"); i++)
+                {
+                    folder = savePath + rp.Name + " (" + i + ")\\";
+                }
+                Directory.CreateDirectory(folder + Project.PhotoFolder);
+
+                SyncClient client = new SyncClient(folder + "Clips", rp.FileServer, rp.FolderID,
+                    Account.Instance.UserName, Account.Instance.Password);
+                client.EnableUpload(false);
+                if (!Sync(client, "Downloading project files, please wait...", owner))
+                {
+                    return null;
+                }
+
+                Project.GenerateProjectFile(rp, folder, story);
+                ListStory stories = new ListStory();
+                stories.Add(story);
+                Project project = Project.Load(folder, stories);
+                if (project != null)
+                {
+                    project.RemoteProject = rp;
+                    rp.IsDownloaded = true;
+                }
+                return project;
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine(ex.ToString());
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Rewrites the project file with the casting now on the server, keeping the user's own
+        /// scene settings. On failure the project stays as it was.
+        /// </summary>
+        public Project SyncRemoteProject(Project project, Window owner)
+        {
+            try
+            {
+                ProjectAPI api = new ProjectAPI(Account.Instance.UserName, Account.Instance.Password);
+                api.GetProjectDetails(project.RemoteProject);
+
+                string projectFile = project.ProjectFolder + "project.moo-p";
+                XElement scenes = XDocument.Load(projectFile).Root.Element("scenes");
+                Project.GenerateProjectFile(project.RemoteProject, project.ProjectFolder, project.Story);
+                if (scenes != null)
+                {
+                    XDocument doc = XDocument.Load(projectFile);
+                    doc.Root.Element("scenes").ReplaceWith(scenes);
+                    doc.Save(projectFile);
+                }
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine(ex.ToString());
+            }
+            return project;
+        }
+
+        /// <summary>
+        /// Brings the project's clip folder up to date with the shared folder.
+        /// </summary>
+        public bool DownloadProject(Project project, Window owner)
+        {
+            try
+            {
+                SyncClient client = new SyncClient(project.ProjectFolder + "Clips", project.RemoteProject.FileServer,
+                    project.RemoteFolder, Account.Instance.UserName, Account.Instance.Password);
+                client.EnableUpload(false);
+                return Sync(client, "Syncing project files, please wait...", owner);
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine(ex.ToString());
+                return false;
+            }
+        }
+
+        private bool Sync(SyncClient client, string message, Window owner)
+        {
+            bool success = false;
+            ProgressForm form = new ProgressForm("Syncing", message);
+            form.Owner = owner;
+            form.Work += () => { success = client.Sync(form.Worker); };
+            form.ShowDialog();
+            if (!success && client.Error != null)
+            {
+                Trace.WriteLine(client.Error.ToString());
+            }
+            return success;
+        }
+    }
+}

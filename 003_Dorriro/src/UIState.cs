@@ -1,0 +1,12 @@
+namespace Dorriro
+{
+    public enum UIState
+    {
+        Stop,
+        Preview,
+        Record,
+        Play,
+        Pause,
+        ReadAll
+    }
+}

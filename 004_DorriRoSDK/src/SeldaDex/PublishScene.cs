@@ -1,0 +1,30 @@
+using System;
+using System.Windows.Media.Imaging;
+
+namespace SeldaDex
+{
+    /// <summary>
+    /// One entry of the published movie. Pages made by the app (dedication, credits, reflection,
+    /// closing) have no recorded scene and get a still black picture.
+    /// </summary>
+    public class PublishScene
+    {
+        public SceneType Type { get; private set; }
+        public ProjectScene ProjectScene { get; private set; }
+        public string Name { get; private set; }
+        public double StartTime { get; set; }
+        public double ScaleTime { get; set; }
+        public BitmapSource Thumbnail { get; set; }
+
+        public PublishScene(ProjectScene ps, SceneType type, Story story)
+        {
+            Type = type;
+            Name = ps != null ? ps.Name : type.ToString();
+            ProjectScene = ps ?? Project.CreateProjectScene(AppDomain.CurrentDomain.BaseDirectory + "black.jpg", Name);
+            if (ps != null)
+            {
+                Thumbnail = ps.Thumbnail;
+            }
+        }
+    }
+}

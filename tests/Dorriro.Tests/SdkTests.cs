@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using SeldaDex;
+using Xunit;
+
+namespace Dorriro.Tests
+{
+    public class SdkTests
+    {
+        static string Pack(string text)
+        {
+            string file = Path.Combine(Path.GetTempPath(), "strings" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(file, text);
+            return file;
+        }
+
+        [Fact]
+        public void LocalizeLoadsPackAndTranslates()
+        {
+            Localize.Instance.LoadPack("zh-CN", Pack("Next\t下一步\nLine one\\nLine two\t第一行\\n第二行\n"));
+            Assert.Equal("下一步", Localize.Instance.Translate("Next", "zh-CN"));
+            Assert.Equal("第一行\n第二行", Localize.Instance.Translate("Line one\nLine two", "zh-CN"));
+        }
+
+        [Fact]
+        public void LocalizeFallsBackToTheText()
+        {
+            Localize.Instance.LoadPack("nl-NL", Pack("Next\tVolgende\n#Cancel\tAnnuleren\n"));
+            Localize.Instance.LoadPack("fr-FR", Path.Combine(Path.GetTempPath(), "missing" + Guid.NewGuid().ToString("N") + ".txt"));
+            Assert.Equal("Cancel", Localize.Instance.Translate("Cancel", "nl-NL"));
+            Assert.Equal("Next", Localize.Instance.Translate("Next", "fr-FR"));
+            Assert.Equal("Next", Localize.Instance.Translate("Next", "en-US"));
+            Assert.Equal("#Cancel", Localize.Instance.Translate("#Cancel", "nl-NL"));
+        }
+
+        [Fact]
+        public void TextUtilsCountsTheWordsOfAStoryText()
+        {
+            Assert.Equal(5, TextUtils.CountWords("Bear said: \"Hello, little Fox!\"", false));
+            List<string> pinyins;
+            Assert.Equal("你好，熊!", TextUtils.ExtractChineseWords("你(nǐ)好(hǎo)，熊!", out pinyins));
+            Assert.Equal(new[] { "nǐ", "hǎo", "", "", "" }, pinyins);
+            Assert.Equal(5, TextUtils.CountWords("你(nǐ)好(hǎo)，\n熊!", true));
+        }
+    }
+}
