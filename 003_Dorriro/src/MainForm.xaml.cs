@@ -724,7 +724,6 @@ namespace Dorriro
 
         private void menuPhoneticGuide_Click(object sender, RoutedEventArgs e)
         {
-            this.menuPhoneticGuide.IsChecked = !this.menuPhoneticGuide.IsChecked; //toggle state
             app.CurrentProject.Story.ShowPhonetic = this.menuPhoneticGuide.IsChecked;
             if (app.CurrentProject.Story.IsChinese == true)
             {

@@ -98,10 +98,10 @@ namespace Dorriro
                 Project selected = (sender as Button).Tag as Project;
             
                 System.Diagnostics.Trace.WriteLine("open project: "+selected.Name);
-                app.ProjectManager.OpenProject(selected,this);
-                // DialogResult is set only after OpenProject returns. If it throws, the dialog
+                // DialogResult is set only when OpenProject succeeds. If it throws, the dialog
                 // stays open and the error is reported.
-                this.DialogResult = true;
+                if (app.ProjectManager.OpenProject(selected,this))
+                    this.DialogResult = true;
 
             }
             catch (Exception ex)

@@ -174,7 +174,7 @@ namespace Dorriro
                 }
                 else
                 {
-                    string projectFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Projects");
+                    string projectFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Projects", app.AutoProjectName) + "\\";
                     app.CurrentProject = SeldaDex.Project.NewProject(selectedStory, app.AutoProjectName, projectFolder);
                 }
                 

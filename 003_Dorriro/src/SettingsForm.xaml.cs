@@ -167,7 +167,7 @@ namespace Dorriro
 
             if (!System.IO.Directory.Exists(txtLocation.Text))
             {
-                MyDialog.ShowDialog("Invalid folder for projects location. Please choose another folder.", "Invalid Location", MessageBoxButton.OK, this);
+                MyDialog.ShowDialog("Invalid Location", "Invalid folder for projects location. Please choose another folder.", MessageBoxButton.OK, this);
                 return;
             }
 
@@ -176,7 +176,7 @@ namespace Dorriro
             {
                 if (tmp == "")
                 {
-                    MyDialog.ShowDialog("Invalid Stories Folder", "Please enter Stories Folder or uncheck \"Use Custom Stories Folder\" option.", MessageBoxButton.OK, this);
+                    MyDialog.ShowDialog("Invalid Stories Folder", "Please enter Stories Folder or check \"Use Default Stories Folder\" option.", MessageBoxButton.OK, this);
                     return;
                 }
 

@@ -29,7 +29,6 @@ namespace Dorriro.Tests
             server = new Server(FreePort(), Path.Combine(data, "all_stories.xml"), data);
             server.Start();
             Globals.Instance.ServerURL = server.BaseUrl;
-            Globals.Instance.FileServerURL = server.BaseUrl;
             Directory.CreateDirectory(Globals.Instance.MyAppDataFolder);
             Directory.CreateDirectory(Globals.Instance.MyAppTempDir);
         }

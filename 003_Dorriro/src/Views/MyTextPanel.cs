@@ -322,7 +322,7 @@ namespace Dorriro.Views
         anim.Duration = TimeSpan.FromMilliseconds(4000);
         brushColor.BeginAnimation(SolidColorBrush.ColorProperty, anim);
 
-        for (int i = currentChar; i < charsTiming.Count; i++)
+        for (int i = currentChar; i < charsTiming.Count && i < textBlocks.Count; i++)
         {
           textBlocks[i].Background = brushColor;
         }

@@ -83,11 +83,13 @@ namespace Dorriro.Views
         }
 
         /// <summary>
-        /// A scene with no recorded reading completes at once.
+        /// A reading already going on is replaced and completes with the new one. A scene with no
+        /// recorded reading completes at once.
         /// </summary>
         private void StartSpeaking(bool slow)
         {
-            StopSpeaking();
+            player.Stop();
+            textPanel.EndWordsPlayback();
             speaking = true;
 
             string file = (scene != null) ? SampleFile(".mp3") : null;
