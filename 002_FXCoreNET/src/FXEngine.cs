@@ -154,10 +154,8 @@ namespace FXCoreNET
             return null;
         }
 
-        /// <summary>
-        /// Puts the layers of a loaded scriptlet on the engine. They replace the layers that came from
-        /// scriptlets of the same group, so one story scene replaces another while "app/" overlays add.
-        /// </summary>
+        // The scriptlet's layers replace those from its own group: one story scene replaces another,
+        // while "app/" overlays add to it.
         public unsafe void ApplyScriptlet(string scriptletID)
         {
             char* text = ScriptletsLoader == null ? null : ScriptletsLoader._GetInternalObject()->GetScriptlet(scriptletID);

@@ -8,10 +8,7 @@ using SeldaDex;
 
 namespace Dorriro
 {
-    /// <summary>
-    /// Modal window that downloads url to localFile (creating its folder) with a progress bar.
-    /// IsDownloaded tells whether the whole file arrived; a failed or cancelled download leaves no file.
-    /// </summary>
+    // Downloads url to localFile, creating its folder. A failed or cancelled download leaves no file.
     public partial class DownloadForm : Window
     {
         private App app = (App)Application.Current;

@@ -1,8 +1,6 @@
 namespace Dorriro
 {
-    /// <summary>
-    /// A wizard page of MainForm. Leave returns false to keep the user on the page.
-    /// </summary>
+    // A wizard page of MainForm. Leave returns false to keep the user on the page.
     public interface IPageNavigator
     {
         bool Enter();

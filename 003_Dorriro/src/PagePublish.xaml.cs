@@ -9,9 +9,7 @@ using SeldaDex;
 
 namespace Dorriro
 {
-    /// <summary>
-    /// The last page: previews the whole movie built from the current project and publishes it.
-    /// </summary>
+    // The last page: previews the movie built from the current project and publishes it.
     public partial class PagePublish : Page, IPageNavigator
     {
         #region Fields
@@ -23,9 +21,7 @@ namespace Dorriro
         private bool publishing = false;
         #endregion
 
-        /// <summary>
-        /// Raised once the movie is built and shown in the preview.
-        /// </summary>
+        // Raised when the page shows the movie built by Enter.
         public event EventHandler PageReady;
 
         private string OutputFile
@@ -136,10 +132,6 @@ namespace Dorriro
             }
         }
 
-        /// <summary>
-        /// Lays the publish scenes of the current project on the timeline and the engine's
-        /// storyboard, then leaves the preview paused at the start.
-        /// </summary>
         private void BuildTimeline()
         {
             Project project = app.CurrentProject;
@@ -188,9 +180,7 @@ namespace Dorriro
             }
         }
 
-        /// <summary>
-        /// Renders the movie to outputFile; the preview graph is rebuilt afterwards.
-        /// </summary>
+        // The publish graph replaces the preview graph, which is rebuilt afterwards.
         private bool Publish(string outputFile)
         {
             timelineBuilder.StopGraph();
@@ -239,10 +229,8 @@ namespace Dorriro
             }
         }
 
-        /// <summary>
-        /// Automated mode: publishes (or takes the --upload file as the movie), uploads it and
-        /// returns the server's video id. Failures throw, for MainForm to report.
-        /// </summary>
+        // Automated mode: publishes (or takes the --upload file as the movie), uploads it and
+        // returns the server's video id. Failures throw, for MainForm to report.
         public int AutoPublish()
         {
             string outputFile = app.AutoUploadFile;
@@ -259,9 +247,6 @@ namespace Dorriro
             return videoID;
         }
 
-        /// <summary>
-        /// Records the reflection clip in RecordDialog, then rebuilds the movie with it.
-        /// </summary>
         private void btnReflection_Click(object sender, RoutedEventArgs e)
         {
             try

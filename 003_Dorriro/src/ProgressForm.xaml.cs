@@ -5,10 +5,8 @@ using SeldaDex;
 
 namespace Dorriro
 {
-    /// <summary>
-    /// Modal progress window: runs Work (and any DoWork handlers the caller adds to Worker) on
-    /// Worker when it opens, and closes when the worker completes. Cancel asks the work to stop.
-    /// </summary>
+    // Runs Work (and any DoWork handler the caller adds to Worker) when it opens, and closes when
+    // the worker completes. Cancel asks the work to stop.
     public partial class ProgressForm : Window
     {
         private App app = (App)Application.Current;
@@ -21,9 +19,6 @@ namespace Dorriro
 
         public event Action Work;
 
-        /// <summary>
-        /// The exception the work ended with, or null.
-        /// </summary>
         public Exception Error { get; private set; }
 
         public ProgressForm(string title, string message)

@@ -4,10 +4,8 @@ using System.Windows;
 
 namespace Dorriro
 {
-    /// <summary>
-    /// Start-up window: runs App.InitAppForeground on the UI thread, then App.InitAppBackground on
-    /// a worker, showing its progress text, and closes when both are done.
-    /// </summary>
+    // Start-up window: App.InitAppForeground on the UI thread, then App.InitAppBackground on a
+    // worker that reports its progress text; closes when both are done.
     public partial class Splash : Window
     {
         private App app = (App)Application.Current;
@@ -24,12 +22,8 @@ namespace Dorriro
                 if (e.UserState is string)
                     txtStatus.Text = SeldaDex.Localize.Instance.Translate((string)e.UserState, app.Language);
             };
-            worker.RunWorkerCompleted += (sender, e) =>
-            {
-                if (e.Error != null)
-                    DorriRo_SDK.Logger.Instance.Log(e.Error.ToString());
-                Close();
-            };
+            // InitAppBackground catches and reports its own errors.
+            worker.RunWorkerCompleted += (sender, e) => Close();
         }
 
         private void Window_ContentRendered(object sender, EventArgs e)

@@ -208,13 +208,6 @@ public unsafe struct IFXStringList
 {
     int handle;
 
-    public static IFXStringList* Create(params string[] items)
-    {
-        FXNative state = new FXNative("strings", new object[0]);
-        for (int i = 0; i < items.Length; i++) state.Props[i.ToString()] = items[i];
-        return (IFXStringList*)FXNative.New(state);
-    }
-
     public int GetItemCount() { return State.Props.Count; }
     public char* GetItemAt(int index) { FXNative state = State; return state.Str(index.ToString(), (string)state.Props[index.ToString()]); }
     public void Release() { fixed (IFXStringList* p = &this) FXNative.Free(p); }

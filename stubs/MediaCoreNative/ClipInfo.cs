@@ -1,4 +1,7 @@
-// Stand-in for the native media prober: reports the streams of a clip file that a stand-in capture or render wrote; other files have none.
+// Stand-in for the native media prober: reports the streams of a clip file that a stand-in capture or render wrote, and a picture file as a still of its size; other files have none.
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -39,6 +42,16 @@ internal unsafe struct ClipInfo
         string path = new string(file);
         if (!File.Exists(path))
             return Native.E_FAIL;
+        if (Array.IndexOf(new[] { ".jpg", ".jpeg", ".png", ".bmp", ".gif" }, Path.GetExtension(path).ToLowerInvariant()) >= 0)
+        {
+            using (Image picture = Image.FromFile(path))
+            {
+                width = picture.Width;
+                height = picture.Height;
+            }
+            hasVideo = isPicture = true;
+            return Native.S_OK;
+        }
         byte[] head = new byte[128];
         int n;
         using (FileStream fs = File.OpenRead(path))
@@ -58,13 +71,24 @@ internal unsafe struct ClipInfo
         return Native.S_OK;
     }
 
-    // Fills a 24-bit frame at the given time; the stand-in's clips hold no pixels, so it is black.
-    public int GetFrame(double time, byte* bits, int stride)
+    // Fills a 24-bit frame at the given time: a picture's own, else black, as the stand-in's clips hold no pixels.
+    public int GetFrame(char* file, double time, byte* bits, int stride)
     {
-        if (!hasVideo || time < 0 || time > videoDuration)
+        if (!hasVideo || time < 0 || (!isPicture && time > videoDuration))
             return Native.E_FAIL;
-        for (int i = 0; i < stride * height; i++)
-            bits[i] = 0;
+        if (!isPicture)
+        {
+            for (int i = 0; i < stride * height; i++)
+                bits[i] = 0;
+            return Native.S_OK;
+        }
+        using (Bitmap picture = new Bitmap(new string(file)))
+        {
+            BitmapData data = picture.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            for (int y = 0; y < height; y++)
+                Buffer.MemoryCopy((byte*)data.Scan0 + y * data.Stride, bits + y * stride, stride, width * 3);
+            picture.UnlockBits(data);
+        }
         return Native.S_OK;
     }
 }

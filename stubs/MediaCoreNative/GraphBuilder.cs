@@ -10,7 +10,7 @@ internal unsafe struct GraphBuilder
     private bool built, captureBuilt, capturing, videoRenderer;
     private GraphState state;
     private long captureStart;
-    private fixed char profile[Native.MAX_PATH], output[Native.MAX_PATH];
+    private char* profile, output;
 
     public void ctor(DevicesManager* pDevices)
     {
@@ -22,7 +22,7 @@ internal unsafe struct GraphBuilder
         videoRenderer = true;
         state = GraphState.Stopped;
         captureStart = 0;
-        profile[0] = output[0] = '\0';
+        profile = output = null;
     }
 
     public void SetEffectEngine(IFXEngine* pEngine)
@@ -32,8 +32,7 @@ internal unsafe struct GraphBuilder
 
     public void SetProfileFile(char* file)
     {
-        fixed (char* p = profile)
-            Native.Copy(p, file);
+        Native.Keep(ref profile, file);
     }
 
     public int SetVideoDevice(char* name)
@@ -141,8 +140,7 @@ internal unsafe struct GraphBuilder
             return Native.E_FAIL;
         width = w;
         height = h;
-        fixed (char* p = output)
-            Native.Copy(p, file);
+        Native.Keep(ref output, file);
         captureBuilt = true;
         capturing = false;
         return Native.S_OK;
@@ -162,8 +160,7 @@ internal unsafe struct GraphBuilder
         if (!capturing)
             return Native.S_FALSE;
         capturing = false;
-        fixed (char* p = output)
-            ClipInfo.Write(new string(p), width, height, (DateTime.UtcNow.Ticks - captureStart) / 10000000.0, audioDevice >= 0);
+        ClipInfo.Write(new string(output), width, height, (DateTime.UtcNow.Ticks - captureStart) / 10000000.0, audioDevice >= 0);
         return Native.S_OK;
     }
 

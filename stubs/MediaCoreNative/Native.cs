@@ -1,21 +1,20 @@
-// Stand-in helpers for the native DirectShow side: HRESULT codes, wide-string copies into MAX_PATH buffers, and the streaming thread that hands a running graph's frames through the effect engine.
+// Stand-in helpers for the native DirectShow side: HRESULT codes, kept copies of wide strings, and the streaming thread that hands a running graph's frames through the effect engine.
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 internal static unsafe class Native
 {
     public const int S_OK = 0, S_FALSE = 1, E_ABORT = unchecked((int)0x80004004), E_FAIL = unchecked((int)0x80004005);
-    public const int MAX_PATH = 260;
     // Current run of each graph's stream, keyed by the graph's address.
     private static readonly Dictionary<IntPtr, int> streams = new Dictionary<IntPtr, int>();
 
-    public static void Copy(char* dst, char* src)
+    // Keeps a copy of the string, of any length, in place of the one kept before.
+    public static void Keep(ref char* dst, char* src)
     {
-        int i = 0;
-        for (; src != null && i < MAX_PATH - 1 && src[i] != '\0'; i++)
-            dst[i] = src[i];
-        dst[i] = '\0';
+        Marshal.FreeHGlobal((IntPtr)dst);
+        dst = (char*)Marshal.StringToHGlobalUni(new string(src));
     }
 
     // Streams RGB24 frames through the engine until StopStream; the stand-in sources hold no pixels, so they are black.

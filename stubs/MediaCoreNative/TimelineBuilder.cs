@@ -36,7 +36,7 @@ internal unsafe struct TimelineBuilder
     private double videoRate, audioRate;
     private long position, runStart;
     private GraphState state;
-    private fixed char profile[Native.MAX_PATH], output[Native.MAX_PATH];
+    private char* profile, output;
 
     public void ctor(IntPtr notifyWindow)
     {
@@ -50,12 +50,14 @@ internal unsafe struct TimelineBuilder
         videoRate = audioRate = 0;
         position = runStart = 0;
         state = GraphState.Stopped;
-        profile[0] = output[0] = '\0';
+        profile = output = null;
     }
 
     public void dtor()
     {
         DestroyTimeline();
+        Marshal.FreeHGlobal((IntPtr)profile);
+        Marshal.FreeHGlobal((IntPtr)output);
         if (observer != null)
         {
             GCHandle.FromIntPtr(observer->owner).Free();
@@ -98,8 +100,7 @@ internal unsafe struct TimelineBuilder
 
     public void SetProfileFile(char* file)
     {
-        fixed (char* p = profile)
-            Native.Copy(p, file);
+        Native.Keep(ref profile, file);
     }
 
     public int CreateTimeline(int w, int h, double vidFrameRate, double audFrameRate)
@@ -220,8 +221,7 @@ internal unsafe struct TimelineBuilder
     {
         int hRes = RenderTimeline();
         transcode = hRes >= 0;
-        fixed (char* p = output)
-            Native.Copy(p, file);
+        Native.Keep(ref output, file);
         return hRes;
     }
 

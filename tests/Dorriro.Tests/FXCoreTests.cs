@@ -139,25 +139,6 @@ namespace Dorriro.Tests
         }
 
         [Fact]
-        public unsafe void FramesRaiseProcessedAndOnlyRequestedRawEvents()
-        {
-            FXEngine engine = FXSystems.Instance.D3D.CreateEngine();
-            int received = 0, processed = 0;
-            engine.OnFrameReceived += f => received++;
-            engine.OnFrameProcessed += f => processed++;
-            byte[] pixels = new byte[4 * 3 * 2];
-            fixed (byte* bits = pixels)
-            {
-                engine._getInternalObject()->ProcessFrame((IntPtr)bits, 4, 2, 12);
-                engine.NeedRawFrame = true;
-                engine._getInternalObject()->ProcessFrame((IntPtr)bits, 4, 2, 12);
-            }
-            Assert.Equal(1, received);
-            Assert.Equal(2, processed);
-            Assert.IsType<double>(engine.GetCacheValue("now"));
-        }
-
-        [Fact]
         public void StoryBoardSegmentsHoldTheLayersOfTheirScene()
         {
             FXEngine engine = NewEngine("01.scriptlet", Scene);

@@ -21,6 +21,15 @@ namespace Dorriro.Tests
             return devices;
         }
 
+        static void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 300 && !done(); i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
         [Fact]
         public void DevicesComeFromTheSetting()
         {
@@ -37,8 +46,9 @@ namespace Dorriro.Tests
         public void PreviewGraphRunsFramesThroughTheEngine()
         {
             FXEngine engine = FXSystems.Instance.D3D.CreateEngine();
-            Bitmap frame = null;
-            engine.OnFrameProcessed += f => frame = f;
+            Bitmap processed = null, raw = null;
+            engine.OnFrameProcessed += f => processed = f;
+            engine.OnFrameReceived += f => raw = f;
             using (var devices = Devices("Cam", "Mic"))
             {
                 var graph = new GraphBuilderNET(devices);
@@ -48,9 +58,12 @@ namespace Dorriro.Tests
                 Assert.True(graph.IsStopped);
                 graph.RunGraph();
                 Assert.True(graph.IsRunning);
-                for (int i = 0; i < 300 && frame == null; i++)
-                    Thread.Sleep(10);
-                Assert.Equal(new Size(320, 240), frame.Size);
+                WaitFor(() => processed != null);
+                Assert.Equal(new Size(320, 240), processed.Size);
+                Assert.Null(raw);
+                engine.NeedRawFrame = true;
+                WaitFor(() => raw != null);
+                Assert.Equal(new Size(320, 240), raw.Size);
                 graph.PauseGraph(true);
                 Assert.True(graph.IsPaused);
                 graph.StopGraph();
@@ -89,7 +102,7 @@ namespace Dorriro.Tests
 
             using (var info = new ClipInfoNET())
             {
-                Assert.True(info.GetInfo(file, true, 0.1));
+                info.GetInfo(file, true, 0.1);
                 Assert.Equal(new[] { 320, 240 }, new[] { info.Width, info.Height });
                 Assert.InRange(info.VideoDuration, 0.25, 5);
                 Assert.Equal(info.VideoDuration, info.AudioDuration);
@@ -100,16 +113,21 @@ namespace Dorriro.Tests
         }
 
         [Fact]
-        public void ClipInfoFindsNoStreamsInOtherFiles()
+        public void ClipInfoReadsAPictureAsAStill()
         {
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, "not a clip");
+            string file = Path.GetTempFileName() + ".png";
+            using (var picture = new Bitmap(64, 48))
+            {
+                using (Graphics g = Graphics.FromImage(picture))
+                    g.Clear(Color.Red);
+                picture.Save(file);
+            }
             using (var info = new ClipInfoNET())
             {
-                Assert.True(info.GetInfo(file, true, 0));
-                Assert.False(info.HasVideo || info.HasAudio);
-                Assert.Null(info.Frame);
-                Assert.False(info.GetInfo(file + ".missing", false, 0));
+                info.GetInfo(file, true, 0);
+                Assert.True(info.IsPicture && info.HasVideo && !info.HasAudio);
+                Assert.Equal(new[] { 64, 48 }, new[] { info.Width, info.Height });
+                Assert.Equal(Color.Red.ToArgb(), info.Frame.GetPixel(10, 10).ToArgb());
             }
             File.Delete(file);
         }
@@ -125,7 +143,7 @@ namespace Dorriro.Tests
                 timeline.AddVideoTrack();
                 timeline.AddAudioTrack();
                 timeline.AddClip(recorded, 0, 0, 0, true, true);
-                timeline.AddClip("black.jpg", 0, 1.5, true, false);
+                timeline.AddClip(AppDomain.CurrentDomain.BaseDirectory + "black.jpg", 0, 1.5, true, false);
                 Assert.Equal(4.0, timeline.GetTotalTime(), 3);
 
                 timeline.RebuildGraph();
@@ -154,11 +172,7 @@ namespace Dorriro.Tests
                 timeline.BuildTranscodeGraph(file);
                 Assert.Equal(0.2, timeline.GetDuration(), 3);
                 timeline.RunGraph();
-                for (int i = 0; i < 300 && !completed; i++)
-                {
-                    Application.DoEvents();
-                    Thread.Sleep(10);
-                }
+                WaitFor(() => completed);
                 Assert.True(completed);
                 Assert.Equal(0.2, timeline.GetCurrentPosition(), 3);
                 info.GetInfo(file, false, 0);

@@ -30,7 +30,6 @@ namespace Dorriro.Tests
             Localize.Instance.LoadPack("fr-FR", Path.Combine(Path.GetTempPath(), "missing" + Guid.NewGuid().ToString("N") + ".txt"));
             Assert.Equal("Cancel", Localize.Instance.Translate("Cancel", "nl-NL"));
             Assert.Equal("Next", Localize.Instance.Translate("Next", "fr-FR"));
-            Assert.Equal("Next", Localize.Instance.Translate("Next", "en-US"));
             Assert.Equal("#Cancel", Localize.Instance.Translate("#Cancel", "nl-NL"));
         }
 

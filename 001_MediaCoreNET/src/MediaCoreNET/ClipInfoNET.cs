@@ -175,26 +175,24 @@ namespace MediaCoreNET
             }
         }
         
-        // Reads the file's streams (and its frame at frameTime); false when the file cannot be read.
-        unsafe public bool GetInfo(string file, bool loadFrame, double frameTime)
+        // Reads the file's streams, and its frame at frameTime when asked; a file that cannot be
+        // read reports no streams.
+        unsafe public void GetInfo(string file, bool loadFrame, double frameTime)
         {
             Reset();
             fileName = file;
             modifiedTime = File.GetLastWriteTimeUtc(file);
-            int hRes;
             fixed (char* pFile = file)
             {
-                hRes = m_pClipInfo->GetInfo(pFile);
+                if (m_pClipInfo->GetInfo(pFile) >= 0 && loadFrame && HasVideo)
+                {
+                    Bitmap bmp = new Bitmap(Width, Height, PixelFormat.Format24bppRgb);
+                    BitmapData data = bmp.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, bmp.PixelFormat);
+                    int hRes = m_pClipInfo->GetFrame(pFile, frameTime, (byte*)data.Scan0, data.Stride);
+                    bmp.UnlockBits(data);
+                    frame = hRes >= 0 ? bmp : null;
+                }
             }
-            if (hRes >= 0 && loadFrame && HasVideo)
-            {
-                Bitmap bmp = new Bitmap(Width, Height, PixelFormat.Format24bppRgb);
-                BitmapData data = bmp.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, bmp.PixelFormat);
-                int hFrame = m_pClipInfo->GetFrame(frameTime, (byte*)data.Scan0, data.Stride);
-                bmp.UnlockBits(data);
-                frame = hFrame >= 0 ? bmp : null;
-            }
-            return hRes >= 0;
         }
 
         // Takes a just recorded file's length as given, without reading the file.

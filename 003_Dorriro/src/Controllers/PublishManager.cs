@@ -182,7 +182,7 @@ namespace Dorriro.Controllers
 			};
 
 			DateTime time0 = DateTime.Now;
-			ffmpeg.TranscodeAsync(outputFile, 1000, 0, 0);
+			if (!ffmpeg.TranscodeAsync(outputFile, 1000, 0, 0)) return false;
 
 			bool stopping = false;
 			while (transcoding)

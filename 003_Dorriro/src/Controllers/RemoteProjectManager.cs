@@ -12,16 +12,11 @@ using SeldaDex;
 
 namespace Dorriro.Controllers
 {
-    /// <summary>
-    /// Joins the server's shared projects with the local ones, and downloads or syncs a shared
-    /// project's files for the user.
-    /// </summary>
+    // Joins the server's shared projects with the local ones, and downloads or syncs their files.
     public class RemoteProjectManager
     {
-        /// <summary>
-        /// A local project with the same remote ID gets that RemoteProject instance; any other
-        /// remote project is listed as a not yet downloaded Project.
-        /// </summary>
+        // A local project with the same remote ID gets that RemoteProject instance (callers match
+        // by reference); any other one is listed as a Project not yet downloaded.
         public void MergeList(BindingList<Project> projects, List<RemoteProject> remoteProjects)
         {
             foreach (RemoteProject rp in remoteProjects)
@@ -39,10 +34,8 @@ namespace Dorriro.Controllers
             }
         }
 
-        /// <summary>
-        /// Fetches the casting, downloads the clips into a new folder under the save path, writes
-        /// the project file and loads it. Returns null on failure.
-        /// </summary>
+        // Downloads the clips into a new folder under the save path, writes the project file with
+        // the server's casting and loads it. Returns null on failure.
         public Project DownloadRemoteProject(RemoteProject rp, Story story, Window owner)
         {
             try
@@ -89,10 +82,7 @@ namespace Dorriro.Controllers
             }
         }
 
-        /// <summary>
-        /// Rewrites the project file with the casting now on the server, keeping the user's own
-        /// scene settings. On failure the project stays as it was.
-        /// </summary>
+        // Rewrites the project file with the server's casting, keeping the user's scene settings.
         public Project SyncRemoteProject(Project project, Window owner)
         {
             try
@@ -117,9 +107,6 @@ namespace Dorriro.Controllers
             return project;
         }
 
-        /// <summary>
-        /// Brings the project's clip folder up to date with the shared folder.
-        /// </summary>
         public bool DownloadProject(Project project, Window owner)
         {
             try

@@ -9,12 +9,9 @@ using SeldaDex;
 
 namespace Dorriro.Views
 {
-    /// <summary>
-    /// Reads the current scene aloud from the story's recorded reading, Samples\NN.mp3 (NN is the
-    /// scene's Index), and highlights the text as it is read with the timings in Samples\NN.txt
-    /// (milliseconds, a start and an end for each word). A click on a word plays it from the
-    /// story's Words folder.
-    /// </summary>
+    // Reads the scene aloud from the story's Samples\NN.mp3 (NN the scene's Index) and highlights
+    // the words with the timings in Samples\NN.txt (milliseconds, a start and an end per word).
+    // A clicked word plays from the story's Words folder.
     public partial class SpeakerModelControl : UserControl
     {
         private App app = (App)Application.Current;
@@ -23,10 +20,7 @@ namespace Dorriro.Views
         private Scene scene;
         private bool speaking = false;
 
-        /// <summary>
-        /// Raised once for every StartSpeaking: when the reading ends or is stopped, or with the
-        /// MediaFailed arguments when it cannot be played.
-        /// </summary>
+        // Raised for every reading when it ends or is stopped, with MediaFailed's arguments on failure.
         public event EventHandler PlaybackCompleted;
 
         public SpeakerModelControl()
@@ -82,10 +76,7 @@ namespace Dorriro.Views
             StartSpeaking(false);
         }
 
-        /// <summary>
-        /// A reading already going on is replaced and completes with the new one. A scene with no
-        /// recorded reading completes at once.
-        /// </summary>
+        // A reading already going on is replaced, and completes with the new one.
         private void StartSpeaking(bool slow)
         {
             player.Stop();

@@ -14,10 +14,10 @@ namespace DorriRo_SDK
         {
             WebClient client = new WebClient();
             client.Encoding = Encoding.UTF8;
-            // Auto proxy takes the system settings; otherwise the default (or manual) proxy is kept.
-            if (IsAutoProxy)
+            // Without auto detection only a manual proxy (App's default WebProxy) is used.
+            if (!IsAutoProxy && WebRequest.DefaultWebProxy?.GetType() != typeof(WebProxy))
             {
-                client.Proxy = WebRequest.GetSystemWebProxy();
+                client.Proxy = null;
             }
             return client;
         }
@@ -30,9 +30,7 @@ namespace DorriRo_SDK
             }
         }
 
-        /// <summary>
-        /// Throws on any failure, an HTTP error status included.
-        /// </summary>
+        // Throws on any failure, an HTTP error status included.
         public static StreamReader ReadPage(string url)
         {
             using (WebClient client = CreateClient())

@@ -6,10 +6,7 @@ using System.Windows.Media.Imaging;
 
 namespace DorriRo_SDK
 {
-    /// <summary>
-    /// One inbox entry: an invitation to a project ("invite", Data = the invited user) or a
-    /// declined casting ("reject"). FromUser is the sender's full name.
-    /// </summary>
+    // Action is "invite" (Data = the invited user) or "reject"; FromUser is the sender's full name.
     public class Notification : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;

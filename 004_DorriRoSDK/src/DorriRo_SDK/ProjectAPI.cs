@@ -7,9 +7,7 @@ using Newtonsoft.Json.Linq;
 
 namespace DorriRo_SDK
 {
-    /// <summary>
-    /// Client of the projects service. Every call throws when the reply's status is not "ok".
-    /// </summary>
+    // Every call throws when the reply's status is not "ok".
     public class ProjectAPI : WebAPI
     {
         public ProjectAPI(string usr, string pwd) : base(usr, pwd)
@@ -41,27 +39,21 @@ namespace DorriRo_SDK
             rp.ProjectID = (long)p["id"];
             rp.Name = (string)p["name"];
             rp.StoryFile = (string)p["story"];
-            rp.RetoldID = (long?)p["retold_id"] ?? 0;
+            rp.RetoldID = (long)p["retold_id"];
             rp.FolderID = (string)p["folder_guid"];
             rp.Owner = (string)p["owner"];
             rp.OwnerFullName = (string)p["owner_full_name"];
-            if (p["file_server"] != null)
-            {
-                rp.FileServer = (string)p["file_server"];
-            }
-            rp.CreationDate = (DateTime?)p["created"] ?? DateTime.Now;
-            rp.LastUpdated = (DateTime?)p["last_updated"] ?? rp.CreationDate;
-            rp.RecordedScenes = (int?)p["recorded_scenes"] ?? 0;
-            rp.RecordedCharacters = (int?)p["recorded_characters"] ?? 0;
+            rp.FileServer = (string)p["file_server"];
+            rp.CreationDate = (DateTime)p["created"];
+            rp.LastUpdated = (DateTime)p["last_updated"];
+            rp.RecordedScenes = (int)p["recorded_scenes"];
+            rp.RecordedCharacters = (int)p["recorded_characters"];
             rp.CastingNames = new Dictionary<string, string>();
             rp.CastingAccounts = new Dictionary<string, string>();
-            if (p["castings"] != null)
+            foreach (JToken c in p["castings"])
             {
-                foreach (JToken c in p["castings"])
-                {
-                    rp.CastingNames[(string)c["character"]] = (string)c["actor"];
-                    rp.CastingAccounts[(string)c["character"]] = (string)c["account"];
-                }
+                rp.CastingNames[(string)c["character"]] = (string)c["actor"];
+                rp.CastingAccounts[(string)c["character"]] = (string)c["account"];
             }
             return rp;
         }
@@ -76,9 +68,7 @@ namespace DorriRo_SDK
             Fill(rp, Get(string.Format(Globals.Instance.GetProjectDetailsURL, rp.ProjectID))["project"]);
         }
 
-        /// <summary>
-        /// folder is the story file ("FileID.moo-s"); the server also makes the project's folder.
-        /// </summary>
+        // folder is the story file ("FileID.moo-s"); the server also makes the project's folder.
         public RemoteProject Create(string name, string folder)
         {
             NameValueCollection values = new NameValueCollection();
@@ -100,9 +90,7 @@ namespace DorriRo_SDK
             Post(string.Format(Globals.Instance.RejectCastingURL, projectId), new NameValueCollection());
         }
 
-        /// <summary>
-        /// Notifications fetched as new are shown bold (unread).
-        /// </summary>
+        // Notifications fetched as new are shown bold (unread).
         public List<Notification> GetNotifications(bool onlyNew)
         {
             string url = Globals.Instance.NotificationsURL + (onlyNew ? "?new=1" : "");

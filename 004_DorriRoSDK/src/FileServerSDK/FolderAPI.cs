@@ -22,9 +22,6 @@ namespace FileServerSDK
             }
         }
 
-        /// <summary>
-        /// Lists the folder's files, one entry per name. Throws when the reply is not "ok".
-        /// </summary>
         public List<RemoteFile> GetListOfFiles(string folderGuid)
         {
             string url = AddAuthentication(string.Format("{0}/folders/{1}/files", serverUrl, folderGuid));

@@ -14,9 +14,7 @@ namespace SeldaDex
         {
         }
 
-        /// <summary>
-        /// A retold story's character: a new name over the original character's images.
-        /// </summary>
+        // A retold story's character: a new name over the original character's images.
         public Character(string name, Character org)
         {
             Name = name;

@@ -3,11 +3,7 @@ using System.IO;
 
 namespace SeldaDex
 {
-    /// <summary>
-    /// UI strings by language. A pack is a UTF-8 text file with one "English text" TAB
-    /// "translation" per line; "\n" stands for a line break and lines starting with # are skipped.
-    /// Text with no pack or no entry is returned as it is.
-    /// </summary>
+    // A pack has one "English text<TAB>translation" per line; \n is a line break, # a comment.
     public class Localize
     {
         private static Localize instance;

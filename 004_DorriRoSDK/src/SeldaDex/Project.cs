@@ -163,8 +163,8 @@ namespace SeldaDex
             project.Scenes = new List<ProjectScene>();
             foreach (Scene scene in story.Scenes)
             {
-                // New projects always use two-digit .wmv clip names starting at 01 (scene index 0
-                // gives "01.wmv"). This matches LoadDetails' defaults of startIndex 2, doubleDigit
+                // New projects always use two-digit .wmv clip names starting at 02 (scene 1
+                // gives "02.wmv"). This matches LoadDetails' defaults of startIndex 2, doubleDigit
                 // true and no mp4.
                 int index = scene.Index + 1;
                 string fileName = project.ProjectFolder + ClipFolder + string.Format("{0:00}", index) + ".wmv";
@@ -676,8 +676,8 @@ namespace SeldaDex
             foreach (var scene in story.Scenes)
             {
                 // Clip number is the scene index shifted by startIndex - 1. With the default
-                // startIndex of 2, scene index 0 maps to clip 01. With startIndex 3, scene index 0
-                // maps to clip 02.
+                // startIndex of 2, scene 1 maps to clip 02. With startIndex 3, scene 1
+                // maps to clip 03.
                 int index = scene.Index + (startIndex - 1);
                 // When doubleDigit is on, index 5 becomes "05". When it is off, index 5 becomes
                 // "5". The flag must match how the clip files were named on disk, or no scene will

@@ -6,9 +6,6 @@ namespace SeldaDex
 {
     public class ProjectsLoader3
     {
-        /// <summary>
-        /// Each sub-folder of dir holding a project file of a known story is a project.
-        /// </summary>
         public static IEnumerable<Project> Load(string dir, ListStory stories)
         {
             return Directory.GetDirectories(dir).Select(d => Project.Load(d, stories)).Where(p => p != null).ToList();

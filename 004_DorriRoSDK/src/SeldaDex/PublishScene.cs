@@ -3,10 +3,7 @@ using System.Windows.Media.Imaging;
 
 namespace SeldaDex
 {
-    /// <summary>
-    /// One entry of the published movie. Pages made by the app (dedication, credits, reflection,
-    /// closing) have no recorded scene and get a still black picture.
-    /// </summary>
+    // Pages the program makes (dedication, credits, reflection, closing) get a still black picture.
     public class PublishScene
     {
         public SceneType Type { get; private set; }

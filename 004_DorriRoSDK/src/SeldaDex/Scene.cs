@@ -4,10 +4,7 @@ using System.Xml.Linq;
 
 namespace SeldaDex
 {
-    /// <summary>
-    /// One page of a story, or a cut scene (a clip played after the page with the same Index).
-    /// Characters and CharactersPos are parallel lists; the first character is the one read.
-    /// </summary>
+    // A page of a story, or a cut scene played after the page with the same Index.
     public class Scene
     {
         public int Index { get; private set; }
@@ -32,10 +29,8 @@ namespace SeldaDex
             CharactersPos = new List<CharacterPosition>();
         }
 
-        /// <summary>
-        /// Reads &lt;scene name script [music]&gt; with &lt;character name x y size/&gt; children and
-        /// &lt;content&gt;. Character names must be the story's, so scenes share its Character objects.
-        /// </summary>
+        // <scene name script [music]><character name x y size/>...<content/></scene>; the story's
+        // Character objects are shared.
         public void LoadFromNode(XElement node, Story story)
         {
             Name = (string)node.Attribute("name");
@@ -55,9 +50,7 @@ namespace SeldaDex
             }
         }
 
-        /// <summary>
-        /// Reads &lt;cutscene name clip/&gt;; the clip is relative to the story folder.
-        /// </summary>
+        // <cutscene name clip/>
         public void LoadCutScene(XElement node, Story story)
         {
             Name = (string)node.Attribute("name");

@@ -10,10 +10,7 @@ namespace SeldaDex
         // Where the catalogue's story scripts, thumbnails and character images are served.
         public static string BaseScriptUrl = "http://storyhost.example/media/stories/scripts/";
 
-        /// <summary>
-        /// Adds the installed stories listed in stories.xml. An entry is loaded only when its code
-        /// is this user's licence hash (StoryCheck.UpdateStoriesHash writes it for purchased ones).
-        /// </summary>
+        // An installed story is loaded only when its code is this user's licence hash.
         public static void Load(string storiesXml, string storiesFolder, ListStory target)
         {
             foreach (XElement node in XDocument.Load(storiesXml).Descendants("story"))
@@ -43,10 +40,6 @@ namespace SeldaDex
             }
         }
 
-        /// <summary>
-        /// Builds the catalogue from all_stories.xml: every story with a download becomes a remote
-        /// story at BaseScriptUrl + FileID + ".xml", its details read on demand.
-        /// </summary>
         public static void LoadAllStories(ListStory all)
         {
             XDocument doc = XDocument.Load(Globals.Instance.AllStoriesFile);
@@ -61,10 +54,8 @@ namespace SeldaDex
                     string fileID = StoryCheck.StripExtension(StoryCheck.StripPath(x.Element("download").Value));
                     Story story = new Story() { Url = BaseScriptUrl + fileID + ".xml" };
                     story.Name = Value(x, "name");
-                    story.Synopsis = Value(x, "synopsis");
                     story.Author = Value(x, "author");
                     story.Illustrator = Value(x, "illustrator");
-                    story.Category = Value(x, "category");
                     story.Language = Value(x, "language");
                     story.ReadingLevel = Value(x, "readingLevel");
                     int count;

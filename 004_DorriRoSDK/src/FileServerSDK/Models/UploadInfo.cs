@@ -3,10 +3,7 @@ using System.Web;
 
 namespace FileServerSDK.Models
 {
-    /// <summary>
-    /// State of one upload: Guid is null until the server opens a session, Offset counts the
-    /// bytes it accepted.
-    /// </summary>
+    // Guid is null until files/create; Offset counts the bytes the server accepted.
     public class UploadInfo
     {
         public UploadInfo(string path)
