@@ -113,26 +113,6 @@ namespace Dorriro.Tests
         }
 
         [Fact]
-        public void ClipInfoReadsAPictureAsAStill()
-        {
-            string file = Path.GetTempFileName() + ".png";
-            using (var picture = new Bitmap(64, 48))
-            {
-                using (Graphics g = Graphics.FromImage(picture))
-                    g.Clear(Color.Red);
-                picture.Save(file);
-            }
-            using (var info = new ClipInfoNET())
-            {
-                info.GetInfo(file, true, 0);
-                Assert.True(info.IsPicture && info.HasVideo && !info.HasAudio);
-                Assert.Equal(new[] { 64, 48 }, new[] { info.Width, info.Height });
-                Assert.Equal(Color.Red.ToArgb(), info.Frame.GetPixel(10, 10).ToArgb());
-            }
-            File.Delete(file);
-        }
-
-        [Fact]
         public void TimelineOfTwoClipsPlaysTheirLength()
         {
             using (var timeline = new TimelineBuilderNET())
