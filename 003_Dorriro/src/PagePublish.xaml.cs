@@ -61,6 +61,8 @@ namespace Dorriro
         public void LocalizeUI()
         {
             FormUtils.LocalizeElement(btnReflection, "Record Reflection");
+            FormUtils.LocalizeElement(chkDedication, "Dedication page");
+            FormUtils.LocalizeElement(lblDedication, "Dedication text");
         }
 
         public bool Enter()
@@ -136,7 +138,7 @@ namespace Dorriro
         {
             Project project = app.CurrentProject;
             project.SelectCastingScenes(timelineManager.CastingEffectTime);
-            project.PreparePublishScenes(false, app.ReflectionEnabled);
+            project.PreparePublishScenes(chkDedication.IsChecked == true, app.ReflectionEnabled);
 
             timelineManager.HasReflection = app.ReflectionEnabled;
             if (File.Exists(project.ReflectionClip))
@@ -245,6 +247,25 @@ namespace Dorriro
             if (videoID == 0)
                 throw new Exception("Failed to upload video");
             return videoID;
+        }
+
+        private void chkDedication_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                ReleaseTimeline();
+                BuildTimeline();
+            }
+            catch (Exception ex)
+            {
+                app.HandleException(ex, "DorriRo Publish", mainForm);
+            }
+        }
+
+        // The text shows at once in the dedication layer and is kept for later rebuilds.
+        private void txtDedication_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            timelineManager.DedicationText = txtDedication.Text;
         }
 
         private void btnReflection_Click(object sender, RoutedEventArgs e)

@@ -881,6 +881,8 @@ namespace Dorriro
                 // path is filled by Engine_OnFrameProcessed while recording.
                 savedFacePath = currentScene.FacePath;
                 currentScene.FacePath = new FacePath();
+                // Engine_OnFrameReceived keeps the first frame after this recording's countdown.
+                savedFrame = null;
 
                 // Stays set through the countdown. SbCountdown_Completed clears it and sets
                 // resetTime, so face timestamps count from the end of the countdown.

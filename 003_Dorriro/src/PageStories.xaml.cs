@@ -325,6 +325,7 @@ namespace Dorriro
                         }
                     }
 
+                    storyPanel.DataContext = selectedStory;
                     btnPurchase.Visibility = Visibility.Collapsed;
                     btnInstalled.Visibility = Visibility.Collapsed;
                     if (IsStoryInstalled(selectedStory))

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -12,14 +11,10 @@ namespace Dorriro.Tests
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "ffmpeg_" + Guid.NewGuid().ToString("N"));
 
-        // FFMPEG runs BaseDirectory + "ffmpeg.exe". Windows ends BaseDirectory with a separator;
-        // Mono's test AppDomain does not, so it is added here.
+        // FFMPEG runs BaseDirectory + "ffmpeg.exe".
         static FFMPEGTests()
         {
-            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy",
-                BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(AppDomain.CurrentDomain);
-            if (setup != null && !setup.ApplicationBase.EndsWith("/"))
-                setup.ApplicationBase += "/";
+            TestHost.EndBaseDirectoryWithSeparator();
         }
 
         public FFMPEGTests()

@@ -15,21 +15,27 @@ namespace Dorriro.Tests
             return file;
         }
 
-        [Fact]
-        public void LocalizeLoadsPackAndTranslates()
+        // App loads the shipped packs from BaseDirectory + "Localize\\strings.<lang>.txt".
+        static SdkTests()
         {
-            Localize.Instance.LoadPack("zh-CN", Pack("Next\t下一步\nLine one\\nLine two\t第一行\\n第二行\n"));
-            Assert.Equal("下一步", Localize.Instance.Translate("Next", "zh-CN"));
-            Assert.Equal("第一行\n第二行", Localize.Instance.Translate("Line one\nLine two", "zh-CN"));
+            TestHost.EndBaseDirectoryWithSeparator();
+        }
+
+        [Fact]
+        public void LocalizeLoadsAShippedPackAndTranslates()
+        {
+            Localize.Instance.LoadPack("fr-FR",
+                AppDomain.CurrentDomain.BaseDirectory + "Localize\\strings.fr-FR.txt");
+            Assert.Equal("Ajouter un acteur", Localize.Instance.Translate("Add Actor", "fr-FR"));
         }
 
         [Fact]
         public void LocalizeFallsBackToTheText()
         {
             Localize.Instance.LoadPack("nl-NL", Pack("Next\tVolgende\n#Cancel\tAnnuleren\n"));
-            Localize.Instance.LoadPack("fr-FR", Path.Combine(Path.GetTempPath(), "missing" + Guid.NewGuid().ToString("N") + ".txt"));
+            Localize.Instance.LoadPack("de-DE", Path.Combine(Path.GetTempPath(), "missing" + Guid.NewGuid().ToString("N") + ".txt"));
             Assert.Equal("Cancel", Localize.Instance.Translate("Cancel", "nl-NL"));
-            Assert.Equal("Next", Localize.Instance.Translate("Next", "fr-FR"));
+            Assert.Equal("Next", Localize.Instance.Translate("Next", "de-DE"));
             Assert.Equal("#Cancel", Localize.Instance.Translate("#Cancel", "nl-NL"));
         }
 

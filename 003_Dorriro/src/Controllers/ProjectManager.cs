@@ -48,6 +48,7 @@ namespace Dorriro.Controllers
                     // and its notifications stay listed.
                     papi.RejectCasting(rp.ProjectID);
                     app.Projects.Remove(project);
+                    app.RemoteProjects.Remove(rp);
 
                     // The matches are copied with ToList first so that removing them does not
                     // change the collection being enumerated.

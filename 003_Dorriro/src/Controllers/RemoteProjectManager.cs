@@ -44,6 +44,11 @@ namespace Dorriro.Controllers
                 api.GetProjectDetails(rp);
 
                 string savePath = Properties.Settings.Default.SavePath;
+                // Automated mode skips CheckFolders and keeps its projects in the program folder.
+                if (string.IsNullOrEmpty(savePath))
+                {
+                    savePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Projects");
+                }
                 if (!savePath.EndsWith("\\"))
                 {
                     savePath += "\\";
