@@ -183,8 +183,9 @@ namespace Dorriro {
             }
         }
 
+        private string submitLogsURL = "http://bugs.storytime.example/ErrorLog/SubmitErr";
         public string SubmitLogsURL {
-            get { return "http://bugs.storytime.example/ErrorLog/SubmitErr"; }
+            get { return submitLogsURL; }
         }
 
         public string RegisterPageURL {
@@ -620,6 +621,16 @@ namespace Dorriro {
                     elem = doc.Root.Element("server_endpoint");
                     if (elem != null) {
                         DorriRo_SDK.Globals.Instance.ServerURL = elem.Value;
+                    }
+
+                    elem = doc.Root.Element("script_url");
+                    if (elem != null) {
+                        StoriesLoader.BaseScriptUrl = elem.Value;
+                    }
+
+                    elem = doc.Root.Element("submit_logs_url");
+                    if (elem != null) {
+                        submitLogsURL = elem.Value;
                     }
 
                     elem = doc.Root.Element("renderer");

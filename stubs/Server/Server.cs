@@ -25,7 +25,7 @@ namespace DorriroServer
         const string BadLogin = "Wrong user name or password";
         readonly HttpListener listener = new HttpListener();
         readonly object sync = new object();
-        readonly string catalogue, filesDir, retoldDir, storiesDir;
+        readonly string catalogue, dataDir, filesDir, retoldDir;
         readonly Dictionary<string, User> users = new Dictionary<string, User>(StringComparer.OrdinalIgnoreCase);
         readonly List<Project> projects = new List<Project>();
         readonly HashSet<string> folders = new HashSet<string>();
@@ -39,9 +39,11 @@ namespace DorriroServer
         {
             BaseUrl = "http://127.0.0.1:" + port + "/";
             catalogue = catalogueFile;
+            dataDir = Directory.CreateDirectory(dataFolder).FullName;
             filesDir = Directory.CreateDirectory(Path.Combine(dataFolder, "files")).FullName;
             retoldDir = Directory.CreateDirectory(Path.Combine(dataFolder, "retold")).FullName;
-            storiesDir = Directory.CreateDirectory(Path.Combine(dataFolder, "stories")).FullName;
+            foreach (string served in new[] { "scripts", "stories", "updates" })
+                Directory.CreateDirectory(Path.Combine(dataFolder, served));
             listener.Prefixes.Add(BaseUrl);
         }
 
@@ -138,9 +140,16 @@ namespace DorriroServer
                     Console.WriteLine("Mail to " + other.Email + ": your new password is " + password);
                     return "OK";
                 case "all_stories":
-                    return File.Exists(catalogue) ? File.ReadAllText(catalogue) : null;
+                    if (!File.Exists(catalogue))
+                        return null;
+                    XElement all = XElement.Load(catalogue);
+                    all.SetElementValue("base_download_url", BaseUrl + "stories/");
+                    return all;
+                case "scripts":
                 case "stories":
-                    return p.Length == 2 && File.Exists(Path.Combine(storiesDir, p[1])) ? File.ReadAllBytes(Path.Combine(storiesDir, p[1])) : null;
+                case "updates":
+                    string served = Path.Combine(dataDir, Path.Combine(p));
+                    return p.Length > 1 && File.Exists(served) ? File.ReadAllBytes(served) : null;
                 case "my_stories":
                     return u == null ? (object)403 : new XElement("my_stories", new XElement("stories", string.Join(",", u.Stories)));
                 case "retold_stories":
@@ -174,8 +183,18 @@ namespace DorriroServer
                 case "submit_error":
                     Console.WriteLine("Error report from " + a["usr"] + " (" + a["version"] + "): " + a["message"]);
                     return "OK";
+                case "submit_logs":
+                    Console.WriteLine("Error logs from " + a["userName"] + " (" + a["appName"] + "), " + a["errName"] + ":\n" + a["content"]);
+                    return "OK";
                 case "update":
-                    return new XElement("update", new XAttribute("version", a["version"] ?? "0"), new XAttribute("chksum", ""));
+                    Version.TryParse(a["version"], out Version mine);
+                    string newest = Directory.GetFiles(Path.Combine(dataDir, "updates"), "*.exe")
+                        .Where(f => Version.TryParse(Path.GetFileNameWithoutExtension(f), out Version v) && (mine == null || v > mine))
+                        .OrderBy(f => Version.Parse(Path.GetFileNameWithoutExtension(f))).LastOrDefault();
+                    if (newest == null)
+                        return new XElement("update", new XAttribute("version", a["version"] ?? "0"), new XAttribute("chksum", ""));
+                    return new XElement("update", new XAttribute("version", Path.GetFileNameWithoutExtension(newest)),
+                        new XAttribute("chksum", Md5(File.ReadAllBytes(newest))), BaseUrl + "updates/" + Path.GetFileName(newest));
                 case "counter.php":
                     installs[a["story"] ?? ""] = (installs.TryGetValue(a["story"] ?? "", out int n) ? n : 0) + 1;
                     return "OK";
@@ -208,11 +227,12 @@ namespace DorriroServer
                 case "":
                     return Ok("project", Json(pr));
                 case "add-casting":
-                    User actor;
+                    User actor, was;
                     if (pr.Owner != u || !users.TryGetValue(a["account"] ?? "", out actor))
                         return Error(pr.Owner != u ? "Only the owner casts" : "No such account");
+                    if (!pr.Castings.TryGetValue(a["character"], out was) || was != actor)
+                        Notify(actor, pr, "invite", actor.Email, u);
                     pr.Castings[a["character"]] = actor;
-                    Notify(actor, pr, "invite", actor.Email, u);
                     return Ok();
                 case "reject_casting":
                     foreach (string character in pr.Castings.Where(c => c.Value == u).Select(c => c.Key).ToList())
@@ -292,8 +312,13 @@ namespace DorriroServer
         static void SetPassword(User user, string password)
         {
             user.Salt = Guid.NewGuid().ToString("N").Substring(0, 10);
+            user.Hash = Md5(Encoding.UTF8.GetBytes(password + user.Salt));
+        }
+
+        static string Md5(byte[] data)
+        {
             using (var md5 = MD5.Create())
-                user.Hash = BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(password + user.Salt))).Replace("-", "").ToLower();
+                return BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLower();
         }
 
         void Notify(User to, Project pr, string action, string data, User from)

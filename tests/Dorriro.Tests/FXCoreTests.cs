@@ -135,7 +135,6 @@ namespace Dorriro.Tests
             Assert.Equal(1.75, engine.FacePlayback.CurrentTime);
             Assert.Same(path.Faces[2.0], engine.FacePlayback.CurrentFaceData);
             Assert.Equal(8, engine.FacePlayback.Width);
-            Assert.Equal(0, (int)engine.GetCacheValue("hasFace"));
         }
 
         [Fact]

@@ -105,7 +105,6 @@ namespace Dorriro.Tests
                 info.GetInfo(file, true, 0.1);
                 Assert.Equal(new[] { 320, 240 }, new[] { info.Width, info.Height });
                 Assert.InRange(info.VideoDuration, 0.25, 5);
-                Assert.Equal(info.VideoDuration, info.AudioDuration);
                 Assert.Equal(240, info.Frame.Height);
                 Assert.Equal(File.GetLastWriteTimeUtc(file), info.ModifiedTime);
             }

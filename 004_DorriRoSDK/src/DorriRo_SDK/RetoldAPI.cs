@@ -54,7 +54,7 @@ namespace DorriRo_SDK {
 
 						string template = xstory.Element ("template").Value;
 						string image = xstory.Element ("image").Value;
-						string nezhaUrl = "http://storyhost.example/media/stories/scripts/";
+						string nezhaUrl = SeldaDex.StoriesLoader.BaseScriptUrl;
 						retoldStory.ThumbFile = nezhaUrl + template + "/" + image;
 						SeldaDex.Story baseStory = baseStories.Where (s => s.FileID == template).FirstOrDefault();
 						if (baseStory != null) {
