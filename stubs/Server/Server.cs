@@ -188,13 +188,13 @@ namespace DorriroServer
                     return "OK";
                 case "update":
                     Version.TryParse(a["version"], out Version mine);
-                    string newest = Directory.GetFiles(Path.Combine(dataDir, "updates"), "*.exe")
-                        .Where(f => Version.TryParse(Path.GetFileNameWithoutExtension(f), out Version v) && (mine == null || v > mine))
-                        .OrderBy(f => Version.Parse(Path.GetFileNameWithoutExtension(f))).LastOrDefault();
+                    var newest = Directory.GetFiles(Path.Combine(dataDir, "updates"), "*.exe")
+                        .Select(f => new { File = f, Version = Version.TryParse(Path.GetFileNameWithoutExtension(f), out Version v) ? v : null })
+                        .Where(x => x.Version != null && (mine == null || x.Version > mine)).OrderBy(x => x.Version).LastOrDefault();
                     if (newest == null)
                         return new XElement("update", new XAttribute("version", a["version"] ?? "0"), new XAttribute("chksum", ""));
-                    return new XElement("update", new XAttribute("version", Path.GetFileNameWithoutExtension(newest)),
-                        new XAttribute("chksum", Md5(File.ReadAllBytes(newest))), BaseUrl + "updates/" + Path.GetFileName(newest));
+                    return new XElement("update", new XAttribute("version", Path.GetFileNameWithoutExtension(newest.File)),
+                        new XAttribute("chksum", Md5(File.ReadAllBytes(newest.File))), BaseUrl + "updates/" + Path.GetFileName(newest.File));
                 case "counter.php":
                     installs[a["story"] ?? ""] = (installs.TryGetValue(a["story"] ?? "", out int n) ? n : 0) + 1;
                     return "OK";
