@@ -684,9 +684,10 @@ namespace SeldaDex
             XmlDocument doc = new XmlDocument();
 			if (remotePath)
 			{
-                Stream stream = NetworkUtils.ReadPage(storiesFolder + xmlFileName, 6);
-                doc.Load(stream);
-                stream.Close();
+                using (Stream stream = NetworkUtils.ReadPage(xmlFileName, 6))
+                {
+                    doc.Load(stream);
+                }
             }
 			else
 			{
@@ -870,6 +871,7 @@ namespace SeldaDex
                     characters.Add(character);
                 }
             }
+            client.Dispose();
             Trace.WriteLine("LoadCharacters time: " + (DateTime.Now - timeBegin).TotalSeconds);
             Trace.WriteLine("Characters count: " + characters.Count);
 
