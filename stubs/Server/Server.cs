@@ -93,6 +93,14 @@ namespace DorriroServer
                 string type = c.Request.ContentType ?? "";
                 if (type.StartsWith("application/x-www-form-urlencoded"))
                     args.Add(HttpUtility.ParseQueryString(Encoding.UTF8.GetString(body.ToArray()), Encoding.UTF8));
+                // HTTP Basic credentials (a file download's) stand for usr and pw.
+                string auth = c.Request.Headers["Authorization"];
+                if (auth != null && auth.StartsWith("Basic "))
+                {
+                    string[] basic = Encoding.UTF8.GetString(Convert.FromBase64String(auth.Substring(6))).Split(new[] { ':' }, 2);
+                    args["usr"] = basic[0];
+                    args["pw"] = basic.Length > 1 ? basic[1] : "";
+                }
                 string[] path = c.Request.Url.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
                 lock (sync) reply = Route(path, args, body.ToArray(), type);
             }
@@ -103,6 +111,8 @@ namespace DorriroServer
             var res = c.Response;
             if (reply == null || reply is int || reply is Exception)
                 res.StatusCode = reply == null ? 404 : reply is int ? (int)reply : 500;
+            if (reply is int && (int)reply == 401)
+                res.AddHeader("WWW-Authenticate", "Basic realm=\"files\"");
             if (reply != null && !(reply is int))
             {
                 byte[] data = reply as byte[] ?? Encoding.UTF8.GetBytes(reply is Exception ? ((Exception)reply).Message : reply.ToString());
@@ -247,7 +257,12 @@ namespace DorriroServer
         {
             RemoteFile f;
             if (p.Length == 3 && p[1] == "get")
-                return files.TryGetValue(p[2].Split('.')[0], out f) && f.Received == f.Size ? File.ReadAllBytes(Path.Combine(filesDir, f.Guid)) : null;
+            {
+                if (!files.TryGetValue(p[2].Split('.')[0], out f) || f.Received != f.Size)
+                    return null;
+                // A project folder's files go to a signed-in account only; a published video to anyone.
+                return f.Folder != null && u == null ? (object)401 : File.ReadAllBytes(Path.Combine(filesDir, f.Guid));
+            }
             if (u == null)
                 return Error(BadLogin);
             if (p[0] == "folders" && p.Length == 3 && p[2] == "files")

@@ -77,6 +77,8 @@ namespace Dorriro.Tests
             Assert.Equal("1", XDocument.Load(Globals.Instance.AccountFile2).Root.Attribute("status").Value);
             Assert.Equal("Ann Lee", Account.Instance.FullName);
             Assert.Equal(server.BaseUrl, Globals.Instance.FileServerURL);
+            Account.Instance.Register("Ben", "Lee", "ben+kid@school.example", "secret1");
+            Assert.Equal(1, SignIn("ben+kid@school.example", "secret1"));
 
             Globals.Instance.ServerURL = "http://127.0.0.1:" + FreePort() + "/";
             Assert.Equal(-1, SignIn("ann@school.example", "secret1"));
@@ -173,7 +175,8 @@ namespace Dorriro.Tests
                 string clip = Path.Combine(clips, name + ".wmv");
                 File.WriteAllText(clip, "clip " + name);
                 File.SetLastWriteTimeUtc(clip, time);
-                var sync = new SyncClient(clips, server.BaseUrl, folder, Account.Instance.UserName, Account.Instance.Password);
+                // Project folders are downloaded with the account's credentials; b's server URL has no trailing slash.
+                var sync = new SyncClient(clips, name == "b" ? server.BaseUrl.TrimEnd('/') : server.BaseUrl, folder, Account.Instance.UserName, Account.Instance.Password);
                 sync.TryCacheFile(clip);
                 return sync;
             }).ToArray();

@@ -48,7 +48,7 @@ namespace DorriRo_SDK
         {
             try
             {
-                string url = Globals.Instance.AccountURL + "?usr=" + UserName + "&pw=" + Password;
+                string url = Globals.Instance.AccountURL + "?usr=" + Uri.EscapeDataString(UserName) + "&pw=" + Uri.EscapeDataString(Password);
                 if (Version != "")
                 {
                     url += "&version=" + Version;
@@ -69,7 +69,7 @@ namespace DorriRo_SDK
         {
             try
             {
-                string url = Globals.Instance.SaltURL + "?usr=" + UserName + "&nocache=" + DateTime.Now.Ticks;
+                string url = Globals.Instance.SaltURL + "?usr=" + Uri.EscapeDataString(UserName) + "&nocache=" + DateTime.Now.Ticks;
                 StreamReader reader = NetworkUtils.ReadPage(url);
                 string saltStr = reader.ReadToEnd().Trim();
                 reader.Close();

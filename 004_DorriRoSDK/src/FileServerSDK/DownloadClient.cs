@@ -38,6 +38,7 @@ namespace FileServerSDK
             if (remoteFiles.Count == 0) return true;
 
             WebClient wc = new WebClient();
+            wc.Credentials = new NetworkCredential(userName, password);
             downloadedFiles = new List<string>();
 
             bool downloading = true;
@@ -74,6 +75,8 @@ namespace FileServerSDK
                     if (worker.CancellationPending)
                     {
                         wc.CancelAsync();
+                        // The completion handler runs once the file is closed, so it can be deleted below.
+                        while (downloading) Thread.Sleep(1);
                         break;
                     }
                 }
@@ -94,6 +97,7 @@ namespace FileServerSDK
                 downloadedFiles.Add(Path.GetFileName(local));
                 worker.ReportProgress(100 * (i + 1)/ remoteFiles.Count);
             }
+            wc.Dispose();
             return success;
         }
     }

@@ -392,6 +392,7 @@ namespace FileServerSDK
                 NameValueCollection postValues = new NameValueCollection();
 
                 postValues.Add("ContentLength", ClientFileInfo.ContentLength.ToString());
+                AddAuthentication(postValues);
                 string result = NetworkUtils.PostRequest(url, postValues);
                 var joResponse = JObject.Parse(result);
 
@@ -402,6 +403,7 @@ namespace FileServerSDK
                     ClientFileInfo.Offset = Convert.ToInt64(joResponse["offset"]);
                     return true;
                 }
+                errorMessage = joResponse["error"].ToString();
             }
             catch (Exception e)
             {
@@ -416,7 +418,7 @@ namespace FileServerSDK
 
         public bool RemoveFile(string guid)
         {
-            var url = string.Format("{0}/files/{1}/delete", serverUrl, guid);
+            var url = string.Format("{0}files/{1}/delete", serverUrl, guid);
             var sr = NetworkUtils.ReadPage(AddAuthentication(url));
             // A null reader is treated as a failed request, and false is returned.
             if (sr != null)

@@ -42,6 +42,7 @@ namespace FileServerSDK
 
         public SyncClient(string localFolder, string serverUrl, string remoteFolder, string userName, string password)
         {
+            if (!serverUrl.EndsWith("/")) serverUrl = serverUrl + "/";
             this.fileServerUrl = serverUrl;
             CacheFolder = Path.Combine(localFolder, "Cache");
                 
@@ -275,6 +276,9 @@ namespace FileServerSDK
                         catch (Exception ex)
                         {
                             Trace.WriteLine("Cache file error: " + downloadLocations[i] + ex.Message);
+                            success = false;
+                            error = ex;
+                            File.Delete(tempLocations[i]);
                         }
                     }
                 }

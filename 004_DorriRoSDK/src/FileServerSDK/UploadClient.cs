@@ -50,14 +50,14 @@ namespace FileServerSDK
 
             sdk.UploadCompleted += (obj, args) =>
                 {
-                    uploading = false;
                     success = true;
+                    uploading = false;
                 };
 
             sdk.UploadErrorOccured += (obj, args) =>
                 {
-                    uploading = false;
                     error = new Exception(args.Error);
+                    uploading = false;
                 };
 
             sdk.UploadAsync(file, remoteFolder);
@@ -116,8 +116,8 @@ namespace FileServerSDK
 
             sdk.UploadErrorOccured += (obj, args) =>
             {
-                uploading = false;
                 error = new Exception(args.Error);
+                uploading = false;
             };
 
             foreach (var file in files)

@@ -234,6 +234,7 @@ namespace SeldaDex
 					Trace.WriteLine(e.ToString());
 				}
 			}
+			webClient.Dispose();
 
 		}
 

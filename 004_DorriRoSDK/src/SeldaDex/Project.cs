@@ -577,9 +577,8 @@ namespace SeldaDex
 
             publishScenes.Add(new PublishScene(null, SceneType.CreditsIntro, Story));
 
-            // lastCastingScene is not reset here. When no casting has a scene, it keeps the value
-            // from an earlier call.
             firstCastingScene = null;
+            lastCastingScene = null;
             foreach (var casting in Castings)
             {   
                 if (casting.Scene != null) 
@@ -716,7 +715,12 @@ namespace SeldaDex
             {
                 ProjectScene ps = CreateProjectScene(scene.ClipFile, scene.Name);
                 // CreateProjectScene returns null when the clip file is absent or fails to load.
-                // Here, unlike NewProject, the result is used without a check.
+                // As in NewProject, that only drops that cut scene.
+                if (ps == null)
+                {
+                    System.Diagnostics.Trace.WriteLine("error! cannot create ProjectScene: " + scene.ClipFile + " (" + scene.Name + ")");
+                    continue;
+                }
                 ps.Scene = scene;
                 CutScenes.Add(ps);
             }
@@ -1068,8 +1072,8 @@ namespace SeldaDex
 
         public bool IsOwner(string userName)
         {
-            // Case-insensitive comparison. Both userName and Owner must be non-null.
-            return userName.ToLower() == Owner.ToLower();
+            // Case-insensitive comparison. userName must be non-null; a null Owner matches no one.
+            return Owner != null && userName.ToLower() == Owner.ToLower();
         }
     }
 }

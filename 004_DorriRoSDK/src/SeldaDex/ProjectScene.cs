@@ -285,6 +285,9 @@ namespace SeldaDex
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        static extern bool DeleteObject(IntPtr hObject);
+
         public void GenerateThumbnail(FXEngine engine)
         {
             DateTime T0 = DateTime.Now;
@@ -309,10 +312,13 @@ namespace SeldaDex
             // The PNG is written to the same path the constructor loads the thumbnail from.
             bm.Save(ThumbFileName);
 
-            Thumbnail = Imaging.CreateBitmapSourceFromHBitmap(bm.GetHbitmap(),
+            IntPtr hBitmap = bm.GetHbitmap();
+            Thumbnail = Imaging.CreateBitmapSourceFromHBitmap(hBitmap,
                    IntPtr.Zero,
                    System.Windows.Int32Rect.Empty,
                    System.Windows.Media.Imaging.BitmapSizeOptions.FromWidthAndHeight(bm.Width, bm.Height));
+            // The BitmapSource holds a copy, so the GDI bitmap is released here.
+            DeleteObject(hBitmap);
             // Freezing lets threads other than the creating one, such as the UI thread, use the
             // bitmap.
             Thumbnail.Freeze();

@@ -84,8 +84,9 @@ namespace SeldaDex
         public static string StripExtension(string uri)
         {
             int ppos = uri.LastIndexOf('.');
-            // A name whose only dot is the first character, like ".cfg", is returned unchanged.
-            if(ppos > 0) return uri.Substring(0, ppos);
+            // A name whose only dot is the first character, like ".cfg", is returned unchanged,
+            // and so is a path whose last dot is in a folder or host name.
+            if(ppos > 0 && ppos > uri.LastIndexOfAny(new[] { '/', '\\' })) return uri.Substring(0, ppos);
             return uri;
         }
     }
