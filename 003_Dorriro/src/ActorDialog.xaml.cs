@@ -61,6 +61,8 @@ namespace Dorriro
             this.DataContext = vm;
             InitializeComponent();
             LocalizeUI();
+            // The last photo taken is deleted however the dialog closes; OK has copied it by then.
+            Closed += (obj, args) => { if (tmpFile != "") File.Delete(tmpFile); };
         }
 
         private void LocalizeUI()
@@ -126,6 +128,11 @@ namespace Dorriro
             }
             else
             {
+                if (this.casting.HasActor && this.casting.RemoteUserName == "")
+                {
+                    txtName.Text = casting.ActorName;
+                    this.imgProfile.Source = casting.Photo;
+                }
                 tabControl1.SelectedIndex = 1;
             }
 
@@ -252,7 +259,12 @@ namespace Dorriro
             g.DrawImage(bmp, new System.Drawing.Rectangle(0, 0, frame.Width, frame.Height));
             g.Dispose();
 
-            tmpFile = Path.ChangeExtension(Path.GetTempFileName(), "png");
+            // The previous photo and the empty file GetTempFileName creates are deleted.
+            if (tmpFile != "")
+                File.Delete(tmpFile);
+            string emptyFile = Path.GetTempFileName();
+            File.Delete(emptyFile);
+            tmpFile = Path.ChangeExtension(emptyFile, "png");
             bmp.Save(tmpFile);
 
             imgProfile.Source = ImageUtils.LoadImage(tmpFile);

@@ -739,7 +739,7 @@ namespace Dorriro {
             Logger.Instance.Log("CheckMediaPlayer");
             bool found = false;
             try {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(
+                using RegistryKey key = Registry.LocalMachine.OpenSubKey(
                     "SOFTWARE\\Microsoft\\Active Setup\\Installed Components\\{6BF52A52-394A-11d3-B153-00C04F79FAA6}",
                     false);
                 string version = (string)key.GetValue("Version");

@@ -80,8 +80,8 @@ namespace Dorriro
             string tempFile = app.MyAppTempDir + "version.xml";
             try
             {
-                StreamReader reader = DorriRo_SDK.NetworkUtils.ReadPage(url);
-                StreamWriter writer = new StreamWriter(tempFile);
+                using StreamReader reader = DorriRo_SDK.NetworkUtils.ReadPage(url);
+                using StreamWriter writer = new StreamWriter(tempFile);
                 writer.Write(reader.ReadToEnd());
                 writer.Close();
                 reader.Close();

@@ -72,6 +72,7 @@ namespace Dorriro
             System.IO.StreamReader rdr = new System.IO.StreamReader(tmpPath);
             string str = rdr.ReadToEnd();
             rdr.Close();
+            System.IO.File.Delete(tmpPath);
             return str;
         }
 

@@ -138,15 +138,18 @@ namespace Dorriro
             ffmpeg.StartInfo = processStartInfo;
             ffmpeg.Start();
 
-            var output = ffmpeg.StandardOutput;
-            var errors = ffmpeg.StandardError;
+            // Both streams are read while ffmpeg runs, so a report longer than the pipe buffer
+            // cannot block it.
+            var output = ffmpeg.StandardOutput.ReadToEndAsync();
+            var errors = ffmpeg.StandardError.ReadToEndAsync();
             ffmpeg.WaitForExit();
 
-            var outputText = output.ReadToEnd();
+            var outputText = output.Result;
             // With only -i and no output file, ffmpeg prints the stream report to stderr, so
             // stderr is the fallback when stdout is empty.
             if (outputText == "")
-                outputText = errors.ReadToEnd();
+                outputText = errors.Result;
+            ffmpeg.Close();
 
             var regexText = @":\s*Audio:\s*(?<codec>[^,]*),\s*(?<freq>\d+).*?\s+(?<bitrate>\d+)\s+kb/s";
             var re_stream = new Regex(regexText, RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -389,7 +392,9 @@ namespace Dorriro
             {
                 // A quote inside a path closes the quoted string, adds an escaped quote and
                 // reopens it: it's.mp4 becomes 'it'\''s.mp4'.
-                sw.WriteLine("file '" + file.Replace("'", "'\\''") + "'");
+                // Relative paths are made full here, as ffmpeg resolves them against the list
+                // file's (temp) folder.
+                sw.WriteLine("file '" + Path.GetFullPath(file).Replace("'", "'\\''") + "'");
             }
             sw.Close();
 
@@ -422,6 +427,7 @@ namespace Dorriro
                 process.WaitForExit();
 
                 process.Close();
+                File.Delete(tempFile);
                 Trace.WriteLine("merge files completed");
             }
         }

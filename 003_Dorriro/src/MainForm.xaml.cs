@@ -620,6 +620,8 @@ namespace Dorriro
                 app.CurrentProject = null;
                 ShowProjectName(false);
                 UpdateUIStates();
+
+                menuEquipment.IsEnabled = true;
             }
         }
 

@@ -33,8 +33,7 @@ namespace Dorriro
                 Shdw.Margin = new Thickness(1);
             }
 
-            // Any other button set, such as OKCancel, keeps the XAML defaults, with all four
-            // buttons visible.
+            // Each button set shows only its own buttons.
             if (button == MessageBoxButton.OK)
             {
                 btnYes.Visibility = Visibility.Collapsed;
@@ -55,6 +54,13 @@ namespace Dorriro
                 btnNo.Visibility = Visibility.Visible;
                 btnCancel.Visibility = Visibility.Visible;
                 btnOK.Visibility = Visibility.Collapsed;
+            }
+            else if (button == MessageBoxButton.OKCancel)
+            {
+                btnYes.Visibility = Visibility.Collapsed;
+                btnNo.Visibility = Visibility.Collapsed;
+                btnCancel.Visibility = Visibility.Visible;
+                btnOK.Visibility = Visibility.Visible;
             }
 
             // Stored here and copied into the text blocks on Loaded.

@@ -289,9 +289,11 @@ namespace Dorriro
         void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             System.Diagnostics.Trace.WriteLine("Window_Closing");
-            // The webcam is stopped however the dialog closes, whether by OK, by closing the
-            // window or after an update.
+            // The webcam is stopped, and the meter and microphone graph released, however the
+            // dialog closes, whether by OK, by closing the window or after an update.
             app.StopWebcam();
+            volUpdaterTimer.Stop();
+            audioGraph.DestroyGraph();
         }
 
         /// <summary>
@@ -340,6 +342,10 @@ namespace Dorriro
                 catch (Exception ex)
                 {
                     System.Diagnostics.Trace.WriteLine(ex.Message + "\r\n" + ex.ToString());
+                    app.IsWebcamAvailable = false;
+                    imgTick.Visibility = Visibility.Hidden;
+                    imgCross.Visibility = Visibility.Visible;
+                    txtNoVideo.Visibility = Visibility.Visible;
                 }
             }
         }

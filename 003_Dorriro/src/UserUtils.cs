@@ -12,8 +12,8 @@ namespace Dorriro
         /// <returns>True if the process is running as administrator, or in Vista/Windows7 an elevated process.</returns>
         public static bool IsUserAdmin()
         {
-            // The identity owns the token handle read below, and the handle is not closed here.
-            WindowsIdentity user = WindowsIdentity.GetCurrent();
+            // The identity owns the token handle read below; disposing it closes the handle.
+            using WindowsIdentity user = WindowsIdentity.GetCurrent();
 
             
             if (user == null)
@@ -67,6 +67,7 @@ namespace Dorriro
 
                     case TokenElevationType.TokenElevationTypeLimited:
                         // TokenElevationTypeLimited - User has a split token, but the process is not running elevated
+                        // The user is still an admin: the update installer it starts can elevate through UAC.
                         return true;
 
                     // An elevation type not listed in the enum counts as not admin.

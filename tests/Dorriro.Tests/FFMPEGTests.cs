@@ -59,6 +59,21 @@ namespace Dorriro.Tests
         }
 
         [Fact]
+        public void GetFileInfoReadsAReportLongerThanThePipeBuffer()
+        {
+            // A comment of 4000 lines makes ffmpeg's report far longer than a pipe holds.
+            var lines = new string[4000];
+            for (int i = 0; i < lines.Length; i++)
+                lines[i] = "note " + i;
+            var ffmpeg = new FFMPEG(MakeClip("long.mkv", "-c:v libx264 -c:a aac -metadata comment=\"" + string.Join("\n", lines) + "\""));
+
+            var thread = new Thread(ffmpeg.GetFileInfo) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(60000));
+            Assert.InRange(ffmpeg.Duration, 1.9, 2.2);
+        }
+
+        [Fact]
         public void TranscodeWritesMp4AndRaisesCompleted()
         {
             string output = Path.Combine(dir, "a.mp4");
@@ -112,12 +127,23 @@ namespace Dorriro.Tests
             string codecs = "-c:v libx264 -pix_fmt yuv420p -c:a aac";
             var files = new List<string> { MakeClip("one.mp4", codecs), MakeClip("it's.mp4", codecs) };
             string output = Path.Combine(dir, "merged.mp4");
+            // A path relative to the caller's folder.
+            string relative = "merge_" + Guid.NewGuid().ToString("N") + ".mp4";
+            File.Copy(files[0], relative);
+            files.Add(relative);
 
-            new FFMPEG().MergeFiles(files, output);
+            try
+            {
+                new FFMPEG().MergeFiles(files, output);
+            }
+            finally
+            {
+                File.Delete(relative);
+            }
 
             var info = new FFMPEG(output);
             info.GetFileInfo();
-            Assert.InRange(info.Duration, 3.8, 4.4);
+            Assert.InRange(info.Duration, 5.7, 6.6);
         }
 
         [Fact]

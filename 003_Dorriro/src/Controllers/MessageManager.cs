@@ -107,7 +107,7 @@ namespace Dorriro.Controllers
                 noti.RemoteProject = rp;
                 if (noti.RemoteProject == null)
                 {
-                    Trace.WriteLine("Error! RemoteProject not found: " + noti.RemoteProject);
+                    Trace.WriteLine("Error! RemoteProject not found: " + noti.ProjectID);
                 }
             }
         }

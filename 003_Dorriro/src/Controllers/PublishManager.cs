@@ -155,7 +155,7 @@ namespace Dorriro.Controllers
 
 		private bool Transcode(string filePath, BackgroundWorker worker)
 		{
-			string outputFile = filePath.Replace(".wmv", ".mp4");
+			string outputFile = Path.ChangeExtension(filePath, ".mp4");
 			FFMPEG ffmpeg = new FFMPEG(filePath);
 
 			bool transcoding = true;
@@ -505,6 +505,7 @@ namespace Dorriro.Controllers
 							catch (Exception ex)
 							{
 								Trace.WriteLine(ex.Message);
+								throw;
 							}
 						}
 

@@ -296,6 +296,9 @@ namespace Dorriro.Controllers
                                 stopTime = pscenes[i + 1].StartTime;
                             }
                             double startTime = pscenes[musicChunkStart].StartTime;
+                            // The run is closed before its music is laid, so a failure there
+                            // does not carry it into the next run.
+                            musicChunkStart = -1;
                             // Retold stories get no per-scene music, but the run is still reset.
                             if (!app.CurrentProject.Story.IsRetold)
                             {
@@ -310,7 +313,6 @@ namespace Dorriro.Controllers
                                     Trace.WriteLine("Music not exists: " + pscene.ProjectScene.Scene.MusicFile);
                                 }
                             }
-                            musicChunkStart = -1;
                         }
                     }
                 }

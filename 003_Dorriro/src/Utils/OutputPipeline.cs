@@ -31,7 +31,7 @@ namespace Dorriro.Utils
       //format
       writer.WriteLine(status);
       writer.WriteLine(output);
-      writer.WriteLine(string.Format("-auto --username={0} --password={1} --project={2}", Account.Instance.UserName, Account.Instance.Password, (Application.Current as App).AutoProjectID));
+      writer.WriteLine(string.Format("-auto --username={0} --project={1}", Account.Instance.UserName, (Application.Current as App).AutoProjectID));
       writer.Close();
     }
   }

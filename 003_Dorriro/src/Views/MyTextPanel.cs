@@ -134,6 +134,9 @@ namespace Dorriro.Views
           {
             panel.AddText(lastText, false, textBlocks);
             lastText = "";
+            // A block that is never shown stands for the break, so textBlocks keeps the same
+            // index per character as charsTiming.
+            textBlocks.Add(new TextBlock());
             panel = new MySubTextPanel(language, font);
             panel.HorizontalAlignment = HorizontalAlignment.Stretch;
             Children.Add(panel);
@@ -187,6 +190,9 @@ namespace Dorriro.Views
       {
         if (str[i] == '\n')
         {
+          // A block that is never shown stands for the break, so textBlocks keeps the same
+          // index per character as charsTiming.
+          textBlocks.Add(new TextBlock());
           panel = new MySubTextPanel(language, font);
           panel.HorizontalAlignment = HorizontalAlignment.Stretch;
           Children.Add(panel);

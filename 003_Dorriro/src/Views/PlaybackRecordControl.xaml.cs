@@ -184,6 +184,8 @@ namespace Dorriro.Views
         {
             try
             {
+                // Stopped first, so a rebuild that throws is not retried on every tick.
+                recordTimer.Stop();
                 MyApp.GraphBuilder.StopCaptureGraph();
                 state = UIState.Preview;
 
@@ -199,8 +201,6 @@ namespace Dorriro.Views
                 timelineBuilder.RebuildGraph();
 
 
-
-                recordTimer.Stop();
 
                 // Raised after the rebuild, so handlers see the new clip.
                 if (RecordStopped != null)
@@ -306,6 +306,7 @@ namespace Dorriro.Views
                 // Stop stays disabled until StartRecord runs, either right away or from a
                 // RecordClicked subscriber.
                 btnStop.IsEnabled = false;
+                recordTimer.Stop();
                 if (RecordClicked != null)
                 {
                     RecordClicked(sender, e);
@@ -314,8 +315,6 @@ namespace Dorriro.Views
                 {
                     StartRecord();
                 }
-
-                recordTimer.Stop();
 
 
             }
