@@ -307,7 +307,7 @@ namespace Dorriro {
                 allStories.Add(story);
             }
 
-            var projectSource = ProjectsLoader3.Load(dir, allStories).ToList();
+            var projectSource = ProjectsLoader.Load(dir, allStories).ToList();
             this.projects.Clear();
             foreach (var project in projectSource) {
                 if (project.IsRemote) {

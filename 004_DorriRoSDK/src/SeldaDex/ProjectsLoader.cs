@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace SeldaDex
 {
-    public class ProjectsLoader3
+    public class ProjectsLoader
     {
         public static IEnumerable<Project> Load(string dir, ListStory stories)
         {
