@@ -73,8 +73,7 @@ namespace DorriRo_SDK {
 			string url = AddAuthentication (Globals.Instance.RetoldScriptURL) + "&story_id=" + retoldId;
 			StreamReader sr = NetworkUtils.ReadPage (url);
 			if (sr != null) {
-				string script = sr.ReadToEnd ();
-				return script;
+				return sr.ReadToEnd ();
 			}
 			return "";
 		}
