@@ -7,13 +7,13 @@ using System.ComponentModel;
 
 namespace SeldaDex {
 	public class Casting:INotifyPropertyChanged {
-		PropertyChangedEventHandler ch;
+		PropertyChangedEventHandler propertyChanged;
 		public event PropertyChangedEventHandler PropertyChanged {
-			add { this.ch += value; }
-			remove { this.ch -= value; }
+			add { this.propertyChanged += value; }
+			remove { this.propertyChanged -= value; }
 		}
 		protected void OnPropertyChanged(string name) {
-			if(ch != null) ch(this, new PropertyChangedEventArgs(name));
+			if(propertyChanged != null) propertyChanged(this, new PropertyChangedEventArgs(name));
 		}
 		Project project;
 		public Project Project { get { return project; } }
