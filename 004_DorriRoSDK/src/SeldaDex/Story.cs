@@ -628,7 +628,7 @@ namespace SeldaDex
             XDocument xDoc = XDocument.Parse(xml);
 
 
-            IEnumerable<XElement> xOrgCharacters = xDoc.Element("story").Element("characters").Elements("character"); // Characters of Retold Story; with mapped
+            IEnumerable<XElement> xRetoldCharacters = xDoc.Element("story").Element("characters").Elements("character"); // Characters of Retold Story; with mapped
             List<Character> usedCharacters = new List<Character>();
 
             Dictionary<string, Character> characterMap = new Dictionary<string, Character>(); // maps orgCharacter.name => retoldCharacter
@@ -636,7 +636,7 @@ namespace SeldaDex
             // A retold character is kept only if its "org" names a base-story character and it has
             // a "name". The map is keyed by the original name, so a later entry with the same
             // "org" replaces an earlier one.
-            foreach (XElement xRetoldChar in xOrgCharacters)
+            foreach (XElement xRetoldChar in xRetoldCharacters)
             {
                 if (xRetoldChar.Attribute("org") != null)
                 {
@@ -900,12 +900,12 @@ namespace SeldaDex
                     {
                         try
                         {
-                            string md5Hash;
+                            string cachedFileName;
 
                             // The cache file is named by the hex MD5 of the thumbnail URL, with
                             // BitConverter's hyphens removed, so the same URL always maps to the
                             // same file.
-                            md5Hash = BitConverter.ToString(md5.ComputeHash(
+                            cachedFileName = BitConverter.ToString(md5.ComputeHash(
                                 System.Text.Encoding.UTF8.GetBytes(c.ThumbFile)
 
                             )).Replace("-", "");
@@ -913,21 +913,21 @@ namespace SeldaDex
                             // The Dorriro\Images folder under the temp path must already exist.
                             // If a download fails, it is traced and only that character is
                             // skipped.
-                            md5Hash = Path.GetTempPath() + "Dorriro\\Images\\" + md5Hash + ".png";
+                            cachedFileName = Path.GetTempPath() + "Dorriro\\Images\\" + cachedFileName + ".png";
 
-                            FileInfo fInfo = new FileInfo(md5Hash);
+                            FileInfo fInfo = new FileInfo(cachedFileName);
 
                             // Cached images are downloaded again when they are more than one day
                             // old.
                             if (!fInfo.Exists || (fInfo.Exists && fInfo.LastWriteTime.AddDays(1) < DateTime.Now))
                             {
-                                Trace.WriteLine("Downloading file: " + c.ThumbFile + " => " + md5Hash);
-                                myWebClient.DownloadFile(c.ThumbFile, md5Hash);
+                                Trace.WriteLine("Downloading file: " + c.ThumbFile + " => " + cachedFileName);
+                                myWebClient.DownloadFile(c.ThumbFile, cachedFileName);
                             }
 
                             var bi = new BitmapImage();
                             bi.BeginInit();
-                            bi.UriSource = new Uri(md5Hash);
+                            bi.UriSource = new Uri(cachedFileName);
                             bi.EndInit();
                             bi.Freeze(); //ensure thread safe across UI threads
 
