@@ -40,11 +40,11 @@ namespace SeldaDex
 		{
 			List<string> terms = new List<string>();
 			string[] words = content.Split(new char[] { ' ', ',', '.', '?', ':', ';' });
-			string[] tempTerms = {
+			string[] stopWords = {
 				"and", "the", "for", "as", "a", "an", "or", "but", "yet", "so", "nor", "if"
 			};
 			Dictionary<string, bool> existed = new Dictionary<string, bool>();
-			foreach (string term in tempTerms) 
+			foreach (string term in stopWords) 
 			{
 				existed[term] = true;	
 			}	
@@ -100,7 +100,7 @@ namespace SeldaDex
 					return -1;
 				if (b == "K")
 					return 1;
-				return (int)(a[0] - b[0]);
+				return a[0] - b[0];
 			});
 			grades.Insert (0, Localize.Instance.Translate("All", appLang));
 
@@ -119,14 +119,14 @@ namespace SeldaDex
 		/// <summary>
 		/// Matching ignores case. A query word that repeats counts once per occurrence.
 		/// </summary>
-		private int MatchWords(string[] keys, string[] keys2) {
+		private int MatchWords(string[] queryWords, string[] titleWords) {
 			Dictionary<string ,bool> keyMap = new Dictionary<string, bool>() ;
-			foreach(string key in keys2){
+			foreach(string key in titleWords){
 				keyMap[key.ToLower()] = true;
 			}
 			int matched = 0;
-			for(int i = 0; i < keys.Length; i++){
-				if(keyMap.ContainsKey(keys[i].ToLower())){
+			for(int i = 0; i < queryWords.Length; i++){
+				if(keyMap.ContainsKey(queryWords[i].ToLower())){
 					matched++;
 				}
 			}
@@ -134,14 +134,14 @@ namespace SeldaDex
 		}
 
 		private string[] SplitWords(string content){
-			List<string> words2 = new List<string>();
+			List<string> nonEmptyWords = new List<string>();
 			string[] words = content.Split(new char[] { ' ', ',', '.', '?', ':', ';' });
 			foreach(string word in words){
 				if(word.Trim() != ""){
-					words2.Add(word);	
+					nonEmptyWords.Add(word);	
 				}	
 			}
-			return words2.ToArray();	
+			return nonEmptyWords.ToArray();	
 		}
 
 		/// <summary>
