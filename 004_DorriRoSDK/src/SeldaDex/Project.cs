@@ -98,11 +98,7 @@ namespace SeldaDex
         {
             get
             {
-                string result;
-
-                result = ProjectFolder + "Clips\\reflection.wmv";
-
-                return result;
+                return ProjectFolder + "Clips\\reflection.wmv";
             }
         }
 
@@ -494,7 +490,7 @@ namespace SeldaDex
         /// </summary>
         public void SelectCastingScenes(double castingEffectTime)
         {
-            DateTime trace = DateTime.Now;
+            DateTime start = DateTime.Now;
 
             foreach (var casting in Castings)
             {
@@ -521,7 +517,7 @@ namespace SeldaDex
                 }
 
             }
-            System.Diagnostics.Trace.WriteLine("SelectCastingScenes time: " + (DateTime.Now - trace));
+            System.Diagnostics.Trace.WriteLine("SelectCastingScenes time: " + (DateTime.Now - start));
         }
 
 
