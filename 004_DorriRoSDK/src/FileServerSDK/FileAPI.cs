@@ -112,8 +112,7 @@ namespace FileServerSDK
             if (filePath != null)
                 ClientFileInfo = new UploadInfo(filePath);
 
-            var t = new ParameterizedThreadStart(UploadThread);
-            WorkerThread = new Thread(t);
+            WorkerThread = new Thread(UploadThread);
             WorkerThread.Start(remoteFolderGUID);
 
             return true;
@@ -358,19 +357,19 @@ namespace FileServerSDK
                 // Get response
                 var response = httpRequest.GetResponse() as HttpWebResponse;
                 var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
-                string s = sr.ReadToEnd();
+                string text = sr.ReadToEnd();
                 sr.Close();
 
-                var j = JsonConvert.DeserializeObject<Dictionary<string, string>>(s);
+                var reply = JsonConvert.DeserializeObject<Dictionary<string, string>>(text);
                 // The reply must be a flat JSON object of strings. A missing "status" key throws
                 // and is reported through errorMessage.
-                if (j["status"] == "ok")
+                if (reply["status"] == "ok")
                 {
                     return true;
                 }
                 else
                 {
-                    errorMessage = j["error"];
+                    errorMessage = reply["error"];
                 }
             }
             catch (Exception e)

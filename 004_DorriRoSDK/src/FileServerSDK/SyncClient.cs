@@ -267,9 +267,9 @@ namespace FileServerSDK
                             File.Copy(tempLocations[i], downloadLocations[i], true);
 
                             string fileName = Path.GetFileName(downloadLocations[i]);
-                            RemoteFile loc = remoteFiles.Where(f => f.Name == fileName).FirstOrDefault();
-                            localFiles[fileName] = loc.CreatedTime;
-                            File.SetLastWriteTimeUtc(Path.Combine(localFolder, fileName), loc.CreatedTime);
+                            RemoteFile remoteFile = remoteFiles.Where(f => f.Name == fileName).FirstOrDefault();
+                            localFiles[fileName] = remoteFile.CreatedTime;
+                            File.SetLastWriteTimeUtc(Path.Combine(localFolder, fileName), remoteFile.CreatedTime);
 
                             File.Delete(tempLocations[i]);
                         }
