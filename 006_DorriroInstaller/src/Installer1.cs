@@ -102,9 +102,9 @@ namespace DorriroInstaller
             {
                 PrepareFolderACL(storiesFolderPath);
             }
-            catch (Exception e1)
+            catch (Exception e)
             {
-                Trace.WriteLine(e1.ToString());
+                Trace.WriteLine(e.ToString());
             }
 
             try
@@ -113,18 +113,18 @@ namespace DorriroInstaller
                 PrepareFileACL(accountFilePath);
                 PrepareFileACL(settingsFilePath);
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
-                Trace.WriteLine(e2.ToString());
+                Trace.WriteLine(e.ToString());
             }
 
             try
             {
                 PrepareFileACL(installFilePath);
             }
-            catch (Exception e3)
+            catch (Exception e)
             {
-                Trace.WriteLine(e3.ToString());
+                Trace.WriteLine(e.ToString());
             }
 
             Trace.WriteLine("Current Dir: " + AppDomain.CurrentDomain.BaseDirectory);
