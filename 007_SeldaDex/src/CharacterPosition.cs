@@ -9,11 +9,11 @@ namespace SeldaDex
         /// <summary>
         /// Values are stored as given, with no range check, so callers decide the units and limits.
         /// </summary>
-        public CharacterPosition(double x, double y, double s)
+        public CharacterPosition(double x, double y, double size)
         {
             X = x;
             Y = y;
-            Size = s;
+            Size = size;
         }
     }
 }
