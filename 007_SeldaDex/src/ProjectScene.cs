@@ -135,19 +135,19 @@ namespace SeldaDex
             // "(Happy)" stores "Happy", and "(Expression)" stores "". A null value throws.
             set
             {
-                string v = value;
-                if (v.StartsWith("(") && v.EndsWith(")"))
+                string cleaned = value;
+                if (cleaned.StartsWith("(") && cleaned.EndsWith(")"))
                 {
-                    v = v.Substring(1, v.Length - 2);
+                    cleaned = cleaned.Substring(1, cleaned.Length - 2);
                 }
 
-                if (v == "Expression")
+                if (cleaned == "Expression")
                 {
                     expression = "";
                 }
                 else
                 {
-                    expression = v;
+                    expression = cleaned;
                 }
             }
         }

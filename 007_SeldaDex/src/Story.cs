@@ -560,14 +560,14 @@ namespace SeldaDex
 				if (characterNode.Attributes["org"] != null)
 				{
 					var orgName = characterNode.Attributes["org"].Value;
-					var ch = BaseStory.Characters.Where((Character c) => { return c.Name == orgName; }).FirstOrDefault();
-					if (ch != null && characterNode.Attributes["name"] != null)
+					var orgCharacter = BaseStory.Characters.Where((Character c) => { return c.Name == orgName; }).FirstOrDefault();
+					if (orgCharacter != null && characterNode.Attributes["name"] != null)
 					{
-						var newChar = new Character(characterNode.Attributes["name"].Value, ch);
+						var newChar = new Character(characterNode.Attributes["name"].Value, orgCharacter);
 						Characters.Add(newChar);
 						// Keyed by the base character name. If two entries point to the same base
 						// character, scenes use the later one, while both stay in Characters.
-						characterByOrgName[ch.Name] = newChar;
+						characterByOrgName[orgCharacter.Name] = newChar;
 					}
 				}
 			}
@@ -941,14 +941,14 @@ namespace SeldaDex
                 var files = Directory.GetFiles(WordsFolder, "*.mp3");
                 foreach (string audioFile in files)
                 {
-                    string w = audioFile.Substring(0, audioFile.Length - 4);
-                    int pos = w.LastIndexOf('\\');
+                    string soundName = audioFile.Substring(0, audioFile.Length - 4);
+                    int pos = soundName.LastIndexOf('\\');
                     if (pos >= 0)
                     {
-                        w = w.Substring(pos + 1);
+                        soundName = soundName.Substring(pos + 1);
                     }
 
-                    soundWords[w.ToLower()] = audioFile;
+                    soundWords[soundName.ToLower()] = audioFile;
                 }
             }
             catch (Exception ex)
