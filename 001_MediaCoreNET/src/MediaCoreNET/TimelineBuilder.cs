@@ -80,18 +80,18 @@ namespace MediaCoreNET
             {
                 return;
             }
-            int num = len / 2;
-            int[] array = new int[num];
+            int sampleCount = len / 2;
+            int[] samples = new int[sampleCount];
             int i;
-            for (i = 0; i < num; i++)
+            for (i = 0; i < sampleCount; i++)
             {
                 // Reads samples in native byte order, little-endian on Windows; for example len 8
                 // gives 4 samples.
-                array[i] = *((short*)(pBits + i * 2));
+                samples[i] = *((short*)(pBits + i * 2));
             }
             if (OnAudioReceived != null)
             {
-                OnAudioReceived(frameTime, array);
+                OnAudioReceived(frameTime, samples);
             }
             // GetTotalTime is in 100-ns units, so dividing by 10,000,000 gives seconds; for
             // example 5 s into a 20 s timeline gives 0.25, a fraction rather than 0 to 100. A zero
@@ -106,12 +106,12 @@ namespace MediaCoreNET
         // graph events
         public event GraphEventHandler OnGraphEvent;
 
-        protected void raise_OnGraphEvent(int value0, int value1, int value2)
+        protected void raise_OnGraphEvent(int eventCode, int param1, int param2)
         {
             GraphEventHandler eventHandler = OnGraphEvent;
             if (eventHandler != null)
             {
-                eventHandler(value0, value1, value2);
+                eventHandler(eventCode, param1, param2);
             }
         }
 
@@ -128,23 +128,23 @@ namespace MediaCoreNET
 
         public event AudioReceivedHandler OnAudioReceived;
 
-        protected void raise_OnAudioReceived(double value0, int[] value1)
+        protected void raise_OnAudioReceived(double frameTime, int[] samples)
         {
             AudioReceivedHandler eventHandler = OnAudioReceived;
             if (eventHandler != null)
             {
-                eventHandler(value0, value1);
+                eventHandler(frameTime, samples);
             }
         }
 
         public event PositionChangedHandler OnPositionChanged;
 
-        protected void raise_OnPositionChanged(double value0, double value1)
+        protected void raise_OnPositionChanged(double frameTime, double percentage)
         {
             PositionChangedHandler eventHandler = OnPositionChanged;
             if (eventHandler != null)
             {
-                eventHandler(value0, value1);
+                eventHandler(frameTime, percentage);
             }
         }
 
