@@ -75,8 +75,7 @@ namespace MediaCoreNET
             SuspendLayout();
             base.AutoScaleDimensions = new System.Drawing.SizeF(6f, 13f);
             base.AutoScaleMode = AutoScaleMode.Font;
-            System.Drawing.Size size = new System.Drawing.Size(20, 20);
-            base.ClientSize = size;
+            base.ClientSize = new System.Drawing.Size(20, 20);
             base.FormBorderStyle = FormBorderStyle.None;
             base.Name = "FormEvents";
             base.ShowInTaskbar = false;

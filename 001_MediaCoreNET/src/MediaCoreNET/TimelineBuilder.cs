@@ -461,8 +461,7 @@ namespace MediaCoreNET
         unsafe public bool HasGraph()
         {
             // True when the native builder currently holds a graph.
-            byte bRes = (byte)(m_pTimelineBuilder->GetGraph() == null ? 0 : 1);
-            return (bRes != 0 ? true : false);
+            return m_pTimelineBuilder->GetGraph() != null;
         }
         
         /// <summary>
