@@ -17,7 +17,7 @@ namespace MediaCoreNET
         {
             get
             {
-                return (graphState == GraphState.Running ? true : false);
+                return graphState == GraphState.Running;
             }
         }
 
@@ -25,7 +25,7 @@ namespace MediaCoreNET
         {
             get
             {
-                return (graphState == GraphState.Stopped ? true : false);
+                return graphState == GraphState.Stopped;
             }
         }
 
@@ -33,7 +33,7 @@ namespace MediaCoreNET
         {
             get
             {
-                return (graphState == GraphState.Paused ? true : false);
+                return graphState == GraphState.Paused;
             }
         }
 

@@ -186,7 +186,7 @@ namespace MediaCoreNET
         {
             get
             {
-                return (graphState == GraphState.Running ? true : false);
+                return graphState == GraphState.Running;
             }
         }
         
@@ -194,7 +194,7 @@ namespace MediaCoreNET
         {
             get
             {
-                return (graphState == GraphState.Stopped ? true : false);
+                return graphState == GraphState.Stopped;
             }
         }
 
@@ -202,7 +202,7 @@ namespace MediaCoreNET
         {
             get
             {
-                return (graphState == GraphState.Paused ? true : false);
+                return graphState == GraphState.Paused;
             }
         }
 
