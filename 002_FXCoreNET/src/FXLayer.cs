@@ -33,15 +33,15 @@ layer level without resource streaming and management.*/
 
             // The count is re-read on each pass, so the loop follows the native layer as it is
             // while the loop runs.
-            for (int a = 0; a < FXCore.GetEffectCount(pLayer); a++)
+            for (int i = 0; i < FXCore.GetEffectCount(pLayer); i++)
             {
-                FXEffect effect = new FXEffect(FXCore.GetEffect(pLayer, a));
+                FXEffect effect = new FXEffect(FXCore.GetEffect(pLayer, i));
                 effects._Add(effect);
             }
 
-            for (int a = 0; a < FXCore.GetAnimCount(pLayer); a++)
+            for (int i = 0; i < FXCore.GetAnimCount(pLayer); i++)
             {
-                FXAnim anim = new FXAnim(FXCore.GetAnim(pLayer, a));
+                FXAnim anim = new FXAnim(FXCore.GetAnim(pLayer, i));
                 anims._Add(anim);
             }
         }
@@ -131,9 +131,9 @@ layer level without resource streaming and management.*/
 			    {
 				    // Parsing follows the declared native type. Bool takes integer text, float
 				    // takes en-US text with a dot, and string is passed through unchanged.
-				    int type2 = layer.GetPropType(attr.Name);
+				    int propType = layer.GetPropType(attr.Name);
 				    bool bSuccess = false;
-					switch (type2) 
+					switch (propType) 
 					{
                         case (int)FXProp.PROPERTY_BOOL:
                             bSuccess = layer.SetPropValue(attr.Name, int.Parse(attr.Value));
@@ -160,8 +160,8 @@ layer level without resource streaming and management.*/
             // add all the effects
             foreach (XmlElement effectElem in layerElem.SelectNodes("effects/effect"))
             {
-                string obj = effectElem.GetAttribute("type");
-                FXEffect fxEffect = engine.CreateEffect(obj);
+                string effectType = effectElem.GetAttribute("type");
+                FXEffect fxEffect = engine.CreateEffect(effectType);
                 // The effect is filled in before it is added, so the native layer receives it
                 // already configured.
                 fxEffect.Deserialize(effectElem);
