@@ -82,9 +82,8 @@ namespace FXCoreNET
 			}
 
 			// create any animations for this effect
-			foreach (Object o in effectElem.SelectNodes("anims/anim"))
+			foreach (XmlElement animElem in effectElem.SelectNodes("anims/anim"))
 			{
-				XmlElement animElem = (XmlElement)o;
 				// Each anim is created from its type attribute, filled from its own element, then
 				// added in document order.
 				FXAnim anim = CreateAnim(animElem.GetAttribute("type"));

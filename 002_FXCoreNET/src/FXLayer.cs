@@ -166,8 +166,7 @@ layer level without resource streaming and management.*/
                 // already configured.
                 fxEffect.Deserialize(effectElem);
 
-                FXEffectCollection e2 = layer.effects;
-                e2.Add(fxEffect);
+                layer.effects.Add(fxEffect);
             }
 
             foreach (XmlElement animElem in layerElem.SelectNodes("anims/anim"))
@@ -177,8 +176,7 @@ layer level without resource streaming and management.*/
                 // engine.
                 FXAnim fxAnim = layer.CreateAnim(animElem.GetAttribute("type"));
                 fxAnim.Deserialize(animElem);
-                FXAnimCollection anims = layer.anims;
-                anims.Add(fxAnim);
+                layer.anims.Add(fxAnim);
             }
 
             return layer;
