@@ -2,11 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Xml;
 
-/*A layer is an autonomous effect rendering unit. The application must create one or multiple
-layers and load all required GPU resources (i.e effects) on it. This lets the developer control the
-resource streaming system of the application. The design of the FX Core library is to work at the
-layer level without resource streaming and management.*/
-
 namespace FXCoreNET
 {
     /*A layer is an autonomous effect rendering unit. The application must create one or multiple
