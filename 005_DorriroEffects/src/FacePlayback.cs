@@ -37,8 +37,7 @@ namespace FXCoreNET
             int index = 1;
             for (index = 1; index < keyFramesTime.Count; ++index)
                 if (keyFramesTime[index] > time) break;
-            int res = index - 1;
-            return res;
+            return index - 1;
         }
 
         public SizePosAnim()
@@ -177,8 +176,7 @@ namespace FXCoreNET
         {
             get
             {
-                SortedList<double, FaceData> result = faces;
-                return result;
+                return faces;
             }
         }
 
@@ -186,8 +184,7 @@ namespace FXCoreNET
         {
             get
             {
-                SizePosAnim result = anim;
-                return result;
+                return anim;
             }
         }
 
@@ -404,8 +401,7 @@ namespace FXCoreNET
 
             get
             {
-                FacePath result = facePath;
-                return result;
+                return facePath;
             }
         }
 
@@ -413,8 +409,7 @@ namespace FXCoreNET
         {
             get
             {
-                FaceData result = faceData;
-                return result;
+                return faceData;
             }
         }
 
@@ -422,8 +417,7 @@ namespace FXCoreNET
         {
             get
             {
-                int result = m_width;
-                return result;
+                return m_width;
             }
         }
 
@@ -431,8 +425,7 @@ namespace FXCoreNET
         {
             get
             {
-                int result = m_height;
-                return result;
+                return m_height;
             }
         }
 
@@ -440,8 +433,7 @@ namespace FXCoreNET
         {
             get
             {
-                double result = m_currentTime;
-                return result;
+                return m_currentTime;
             }
         }
 
@@ -451,8 +443,7 @@ namespace FXCoreNET
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                bool result = editMode;
-                return result;
+                return editMode;
             }
 
             [param: MarshalAs(UnmanagedType.U1)]
@@ -465,14 +456,11 @@ namespace FXCoreNET
         [return: MarshalAs(UnmanagedType.U1)]
         internal bool HasFace()
         {
-            bool result;
             if (faceData == null)
             {
-                result = false;
-                return result;
+                return false;
             }
-            result = faceData.hasFace;
-            return result;
+            return faceData.hasFace;
         }
 
         internal void SetSize(int width, int height)
