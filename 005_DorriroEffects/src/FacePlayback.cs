@@ -69,15 +69,12 @@ namespace FXCoreNET
 
         public void Deserialize(XmlElement animElem)
         {
-            XmlElement keyElem = null;
             CultureInfo ci = null;
 
-            keyElem = null;
             mKeyFrames = new SortedList<double, SizePosData>();
             ci = new CultureInfo("en-US");
-            foreach (XmlElement keyElem_loopVariable in animElem.SelectNodes("key"))
+            foreach (XmlElement keyElem in animElem.SelectNodes("key"))
             {
-                keyElem = keyElem_loopVariable;
                 double t = Double.Parse(keyElem.GetAttribute("t"), ci);
                 SizePosData sp = new SizePosData();
                 sp.Scale = Double.Parse(keyElem.GetAttribute("s"), ci);
@@ -253,7 +250,6 @@ namespace FXCoreNET
         public void Load(string fileName)
         {
             FaceData face;
-            XmlElement e;
             CultureInfo ci;
             XmlNodeList nodes;
             XmlElement eMoo;
@@ -262,7 +258,6 @@ namespace FXCoreNET
             eMoo = null;
             nodes = null;
             ci = null;
-            e = null;
             face = null;
 
             // Faces are replaced on every load. The animation is replaced only when the file has
@@ -275,9 +270,8 @@ namespace FXCoreNET
 
             nodes = eMoo.SelectNodes("faces/face");
             ci = new CultureInfo("en-US");
-            foreach (XmlElement e_loopVariable in nodes)
+            foreach (XmlElement e in nodes)
             {
-                e = e_loopVariable;
                 double t = Double.Parse(e.GetAttribute("t"), ci);
                 face = new FaceData();
                 face.hasFace = Boolean.Parse(e.GetAttribute("hasFace"));
@@ -574,7 +568,6 @@ namespace FXCoreNET
         {
             int i;
             PointF[] corners = null;
-            PointF[] corriners;
             PointF topLeft;
             PointF bottomRight;
             RectangleF res;
@@ -584,10 +577,9 @@ namespace FXCoreNET
 
             corners = GetPasteCorners();
 
-            corriners = corners;
-            for (i = 0; i < corriners.Length; ++i)
+            for (i = 0; i < corners.Length; ++i)
             {
-                PointF p = corriners[i];
+                PointF p = corners[i];
                 if (p.X < topLeft.X)
                     topLeft.X = p.X;
                 if (p.Y < topLeft.Y)
