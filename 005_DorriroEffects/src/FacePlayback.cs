@@ -51,7 +51,6 @@ namespace FXCoreNET
             XmlElement keyElem = null;
             CultureInfo ci = null;
 
-            keyElem = null;
             ci = new CultureInfo("en-US");
             for (i = 0; i < mKeyFrames.Count; ++i)
             {
@@ -137,8 +136,7 @@ namespace FXCoreNET
             {
                 // stop at the first key frame whose time >= given time
                 if (mKeyFrames.Keys[index] >= time) break;
-                SizePosData sp = mKeyFrames.Values[index];
-                newKeyFrame[mKeyFrames.Keys[index]] = sp;
+                newKeyFrame[mKeyFrames.Keys[index]] = mKeyFrames.Values[index];
             }
 
             newKeyFrame[time] = sizepos;
@@ -202,8 +200,6 @@ namespace FXCoreNET
             XmlElement eFaces = null;
             XmlElement eAnim;
 
-            e = null;
-            ci = null;
             eAnim = null;
 
             doc = new XmlDocument();
@@ -313,7 +309,6 @@ namespace FXCoreNET
             double ch;
             SizePosData sp;
 
-            face = null;
             for (i = 0; i < faces.Count; ++i)
             {
                 if (faces.Values[i].hasFace)
@@ -523,10 +518,9 @@ namespace FXCoreNET
             res = new PointF[4];
             for (i = 0; i < 4; ++i)
             {
-                PointF p = new PointF(
+                res[i] = new PointF(
                     (float)(faceData.corners[i].X * Scale + Dx),
                     (float)(faceData.corners[i].Y * Scale + Dy));
-                res[i] = p;
             }
             return res;
         }
@@ -538,7 +532,6 @@ namespace FXCoreNET
         {
             PointF topLeft;
             PointF bottomRight;
-            RectangleF res;
 
             topLeft = new PointF(1E+06f, 1E+06f);
             bottomRight = new PointF(-1E+06f, -1E+06f);
@@ -555,9 +548,7 @@ namespace FXCoreNET
                     bottomRight.Y = p.Y;
             }
 
-            RectangleF r = new RectangleF(topLeft.X, topLeft.Y, (float)(bottomRight.X - topLeft.X), (float)(bottomRight.Y - topLeft.Y));
-            res = r;
-            return res;
+            return new RectangleF(topLeft.X, topLeft.Y, (float)(bottomRight.X - topLeft.X), (float)(bottomRight.Y - topLeft.Y));
         }
 
         /// <summary>
@@ -570,7 +561,6 @@ namespace FXCoreNET
             PointF[] corners = null;
             PointF topLeft;
             PointF bottomRight;
-            RectangleF res;
 
             topLeft = new PointF(1E+06f, 1E+06f);
             bottomRight = new PointF(-1E+06f, -1E+06f);
@@ -590,9 +580,7 @@ namespace FXCoreNET
                     bottomRight.Y = p.Y;
             }
 
-            RectangleF r = new RectangleF(topLeft.X, topLeft.Y, (float)(bottomRight.X - topLeft.X), (float)(bottomRight.Y - topLeft.Y));
-            res = r;
-            return res;
+            return new RectangleF(topLeft.X, topLeft.Y, (float)(bottomRight.X - topLeft.X), (float)(bottomRight.Y - topLeft.Y));
         }
 
         /// <summary>
