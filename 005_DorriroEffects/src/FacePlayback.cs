@@ -128,20 +128,20 @@ namespace FXCoreNET
         public void SetKeyFrame(SizePosData sizepos, double time)
         {
             int index;
-            SortedList<double, SizePosData> newKeyFrame = null;
+            SortedList<double, SizePosData> newKeyFrames = null;
 
-            newKeyFrame = new SortedList<double, SizePosData>();
+            newKeyFrames = new SortedList<double, SizePosData>();
 
             for (index = 0; index < mKeyFrames.Count; ++index)
             {
                 // stop at the first key frame whose time >= given time
                 if (mKeyFrames.Keys[index] >= time) break;
-                newKeyFrame[mKeyFrames.Keys[index]] = mKeyFrames.Values[index];
+                newKeyFrames[mKeyFrames.Keys[index]] = mKeyFrames.Values[index];
             }
 
-            newKeyFrame[time] = sizepos;
+            newKeyFrames[time] = sizepos;
 
-            mKeyFrames = newKeyFrame;
+            mKeyFrames = newKeyFrames;
         }
     }
 
@@ -196,19 +196,19 @@ namespace FXCoreNET
             CultureInfo ci = null;
 
             XmlDocument doc = null;
-            XmlElement eMoo = null;
+            XmlElement eRoot = null;
             XmlElement eFaces = null;
             XmlElement eAnim;
 
             eAnim = null;
 
             doc = new XmlDocument();
-            eMoo = doc.CreateElement("dorriro");
-            doc.AppendChild(eMoo);
-            eMoo.SetAttribute("version", "2.0");
+            eRoot = doc.CreateElement("dorriro");
+            doc.AppendChild(eRoot);
+            eRoot.SetAttribute("version", "2.0");
 
             eFaces = doc.CreateElement("faces");
-            eMoo.AppendChild(eFaces);
+            eRoot.AppendChild(eFaces);
 
             CultureInfo ciUS = new CultureInfo("en-US");
             for (i = 0; i < faces.Count; ++i)
@@ -238,7 +238,7 @@ namespace FXCoreNET
 
             eAnim = doc.CreateElement("anim");
             anim.Serialize(doc, eAnim);
-            eMoo.AppendChild(eAnim);
+            eRoot.AppendChild(eAnim);
 
             doc.Save(fileName);
         }
@@ -248,10 +248,10 @@ namespace FXCoreNET
             FaceData face;
             CultureInfo ci;
             XmlNodeList nodes;
-            XmlElement eMoo;
+            XmlElement eRoot;
             XmlDocument doc = null;
 
-            eMoo = null;
+            eRoot = null;
             nodes = null;
             ci = null;
             face = null;
@@ -262,9 +262,9 @@ namespace FXCoreNET
 
             doc = new XmlDocument();
             doc.Load(fileName);
-            eMoo = doc.DocumentElement;
+            eRoot = doc.DocumentElement;
 
-            nodes = eMoo.SelectNodes("faces/face");
+            nodes = eRoot.SelectNodes("faces/face");
             ci = new CultureInfo("en-US");
             foreach (XmlElement e in nodes)
             {
@@ -285,7 +285,7 @@ namespace FXCoreNET
                 faces[t] = face;
             }
 
-            nodes = eMoo.SelectNodes("anim");
+            nodes = eRoot.SelectNodes("anim");
             // for compatibility from v1.0 to v2.0
             if (nodes.Count > 0)
             {
