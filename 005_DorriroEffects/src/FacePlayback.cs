@@ -94,8 +94,7 @@ namespace FXCoreNET
 
             if (mKeyFrames.Count == 0)
             {
-                result = new SizePosData(1, 0, 0);
-                return result;
+                return new SizePosData(1, 0, 0);
             }
 
             index = GetKeyFrameBefore(time, mKeyFrames.Keys);
