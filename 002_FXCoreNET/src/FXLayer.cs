@@ -2,11 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Xml;
 
-/*A layer is an autonomous effect rendering unit. The application must create one or multiple
-layers and load all required GPU resources (i.e effects) on it. This lets the developer control the
-resource streaming system of the application. The design of the FX Core library is to work at the
-layer level without resource streaming and management.*/
-
 namespace FXCoreNET
 {
     /*A layer is an autonomous effect rendering unit. The application must create one or multiple
@@ -33,15 +28,15 @@ layer level without resource streaming and management.*/
 
             // The count is re-read on each pass, so the loop follows the native layer as it is
             // while the loop runs.
-            for (int a = 0; a < FXCore.GetEffectCount(pLayer); a++)
+            for (int i = 0; i < FXCore.GetEffectCount(pLayer); i++)
             {
-                FXEffect effect = new FXEffect(FXCore.GetEffect(pLayer, a));
+                FXEffect effect = new FXEffect(FXCore.GetEffect(pLayer, i));
                 effects._Add(effect);
             }
 
-            for (int a = 0; a < FXCore.GetAnimCount(pLayer); a++)
+            for (int i = 0; i < FXCore.GetAnimCount(pLayer); i++)
             {
-                FXAnim anim = new FXAnim(FXCore.GetAnim(pLayer, a));
+                FXAnim anim = new FXAnim(FXCore.GetAnim(pLayer, i));
                 anims._Add(anim);
             }
         }
@@ -131,9 +126,9 @@ layer level without resource streaming and management.*/
 			    {
 				    // Parsing follows the declared native type. Bool takes integer text, float
 				    // takes en-US text with a dot, and string is passed through unchanged.
-				    int type2 = layer.GetPropType(attr.Name);
+				    int propType = layer.GetPropType(attr.Name);
 				    bool bSuccess = false;
-					switch (type2) 
+					switch (propType) 
 					{
                         case (int)FXProp.PROPERTY_BOOL:
                             bSuccess = layer.SetPropValue(attr.Name, int.Parse(attr.Value));
@@ -160,14 +155,13 @@ layer level without resource streaming and management.*/
             // add all the effects
             foreach (XmlElement effectElem in layerElem.SelectNodes("effects/effect"))
             {
-                string obj = effectElem.GetAttribute("type");
-                FXEffect fxEffect = engine.CreateEffect(obj);
+                string effectType = effectElem.GetAttribute("type");
+                FXEffect fxEffect = engine.CreateEffect(effectType);
                 // The effect is filled in before it is added, so the native layer receives it
                 // already configured.
                 fxEffect.Deserialize(effectElem);
 
-                FXEffectCollection e2 = layer.effects;
-                e2.Add(fxEffect);
+                layer.effects.Add(fxEffect);
             }
 
             foreach (XmlElement animElem in layerElem.SelectNodes("anims/anim"))
@@ -177,8 +171,7 @@ layer level without resource streaming and management.*/
                 // engine.
                 FXAnim fxAnim = layer.CreateAnim(animElem.GetAttribute("type"));
                 fxAnim.Deserialize(animElem);
-                FXAnimCollection anims = layer.anims;
-                anims.Add(fxAnim);
+                layer.anims.Add(fxAnim);
             }
 
             return layer;

@@ -37,8 +37,7 @@ namespace FXCoreNET
             int index = 1;
             for (index = 1; index < keyFramesTime.Count; ++index)
                 if (keyFramesTime[index] > time) break;
-            int res = index - 1;
-            return res;
+            return index - 1;
         }
 
         public SizePosAnim()
@@ -52,7 +51,6 @@ namespace FXCoreNET
             XmlElement keyElem = null;
             CultureInfo ci = null;
 
-            keyElem = null;
             ci = new CultureInfo("en-US");
             for (i = 0; i < mKeyFrames.Count; ++i)
             {
@@ -70,15 +68,12 @@ namespace FXCoreNET
 
         public void Deserialize(XmlElement animElem)
         {
-            XmlElement keyElem = null;
             CultureInfo ci = null;
 
-            keyElem = null;
             mKeyFrames = new SortedList<double, SizePosData>();
             ci = new CultureInfo("en-US");
-            foreach (XmlElement keyElem_loopVariable in animElem.SelectNodes("key"))
+            foreach (XmlElement keyElem in animElem.SelectNodes("key"))
             {
-                keyElem = keyElem_loopVariable;
                 double t = Double.Parse(keyElem.GetAttribute("t"), ci);
                 SizePosData sp = new SizePosData();
                 sp.Scale = Double.Parse(keyElem.GetAttribute("s"), ci);
@@ -99,8 +94,7 @@ namespace FXCoreNET
 
             if (mKeyFrames.Count == 0)
             {
-                result = new SizePosData(1, 0, 0);
-                return result;
+                return new SizePosData(1, 0, 0);
             }
 
             index = GetKeyFrameBefore(time, mKeyFrames.Keys);
@@ -133,21 +127,20 @@ namespace FXCoreNET
         public void SetKeyFrame(SizePosData sizepos, double time)
         {
             int index;
-            SortedList<double, SizePosData> newKeyFrame = null;
+            SortedList<double, SizePosData> newKeyFrames = null;
 
-            newKeyFrame = new SortedList<double, SizePosData>();
+            newKeyFrames = new SortedList<double, SizePosData>();
 
             for (index = 0; index < mKeyFrames.Count; ++index)
             {
                 // stop at the first key frame whose time >= given time
                 if (mKeyFrames.Keys[index] >= time) break;
-                SizePosData sp = mKeyFrames.Values[index];
-                newKeyFrame[mKeyFrames.Keys[index]] = sp;
+                newKeyFrames[mKeyFrames.Keys[index]] = mKeyFrames.Values[index];
             }
 
-            newKeyFrame[time] = sizepos;
+            newKeyFrames[time] = sizepos;
 
-            mKeyFrames = newKeyFrame;
+            mKeyFrames = newKeyFrames;
         }
     }
 
@@ -177,8 +170,7 @@ namespace FXCoreNET
         {
             get
             {
-                SortedList<double, FaceData> result = faces;
-                return result;
+                return faces;
             }
         }
 
@@ -186,8 +178,7 @@ namespace FXCoreNET
         {
             get
             {
-                SizePosAnim result = anim;
-                return result;
+                return anim;
             }
         }
 
@@ -204,21 +195,19 @@ namespace FXCoreNET
             CultureInfo ci = null;
 
             XmlDocument doc = null;
-            XmlElement eMoo = null;
+            XmlElement eRoot = null;
             XmlElement eFaces = null;
             XmlElement eAnim;
 
-            e = null;
-            ci = null;
             eAnim = null;
 
             doc = new XmlDocument();
-            eMoo = doc.CreateElement("dorriro");
-            doc.AppendChild(eMoo);
-            eMoo.SetAttribute("version", "2.0");
+            eRoot = doc.CreateElement("dorriro");
+            doc.AppendChild(eRoot);
+            eRoot.SetAttribute("version", "2.0");
 
             eFaces = doc.CreateElement("faces");
-            eMoo.AppendChild(eFaces);
+            eRoot.AppendChild(eFaces);
 
             CultureInfo ciUS = new CultureInfo("en-US");
             for (i = 0; i < faces.Count; ++i)
@@ -248,7 +237,7 @@ namespace FXCoreNET
 
             eAnim = doc.CreateElement("anim");
             anim.Serialize(doc, eAnim);
-            eMoo.AppendChild(eAnim);
+            eRoot.AppendChild(eAnim);
 
             doc.Save(fileName);
         }
@@ -256,16 +245,14 @@ namespace FXCoreNET
         public void Load(string fileName)
         {
             FaceData face;
-            XmlElement e;
             CultureInfo ci;
             XmlNodeList nodes;
-            XmlElement eMoo;
+            XmlElement eRoot;
             XmlDocument doc = null;
 
-            eMoo = null;
+            eRoot = null;
             nodes = null;
             ci = null;
-            e = null;
             face = null;
 
             // Faces are replaced on every load. The animation is replaced only when the file has
@@ -274,13 +261,12 @@ namespace FXCoreNET
 
             doc = new XmlDocument();
             doc.Load(fileName);
-            eMoo = doc.DocumentElement;
+            eRoot = doc.DocumentElement;
 
-            nodes = eMoo.SelectNodes("faces/face");
+            nodes = eRoot.SelectNodes("faces/face");
             ci = new CultureInfo("en-US");
-            foreach (XmlElement e_loopVariable in nodes)
+            foreach (XmlElement e in nodes)
             {
-                e = e_loopVariable;
                 double t = Double.Parse(e.GetAttribute("t"), ci);
                 face = new FaceData();
                 face.hasFace = Boolean.Parse(e.GetAttribute("hasFace"));
@@ -298,7 +284,7 @@ namespace FXCoreNET
                 faces[t] = face;
             }
 
-            nodes = eMoo.SelectNodes("anim");
+            nodes = eRoot.SelectNodes("anim");
             // for compatibility from v1.0 to v2.0
             if (nodes.Count > 0)
             {
@@ -322,7 +308,6 @@ namespace FXCoreNET
             double ch;
             SizePosData sp;
 
-            face = null;
             for (i = 0; i < faces.Count; ++i)
             {
                 if (faces.Values[i].hasFace)
@@ -404,8 +389,7 @@ namespace FXCoreNET
 
             get
             {
-                FacePath result = facePath;
-                return result;
+                return facePath;
             }
         }
 
@@ -413,8 +397,7 @@ namespace FXCoreNET
         {
             get
             {
-                FaceData result = faceData;
-                return result;
+                return faceData;
             }
         }
 
@@ -422,8 +405,7 @@ namespace FXCoreNET
         {
             get
             {
-                int result = m_width;
-                return result;
+                return m_width;
             }
         }
 
@@ -431,8 +413,7 @@ namespace FXCoreNET
         {
             get
             {
-                int result = m_height;
-                return result;
+                return m_height;
             }
         }
 
@@ -440,8 +421,7 @@ namespace FXCoreNET
         {
             get
             {
-                double result = m_currentTime;
-                return result;
+                return m_currentTime;
             }
         }
 
@@ -451,8 +431,7 @@ namespace FXCoreNET
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                bool result = editMode;
-                return result;
+                return editMode;
             }
 
             [param: MarshalAs(UnmanagedType.U1)]
@@ -465,14 +444,11 @@ namespace FXCoreNET
         [return: MarshalAs(UnmanagedType.U1)]
         internal bool HasFace()
         {
-            bool result;
             if (faceData == null)
             {
-                result = false;
-                return result;
+                return false;
             }
-            result = faceData.hasFace;
-            return result;
+            return faceData.hasFace;
         }
 
         internal void SetSize(int width, int height)
@@ -541,10 +517,9 @@ namespace FXCoreNET
             res = new PointF[4];
             for (i = 0; i < 4; ++i)
             {
-                PointF p = new PointF(
+                res[i] = new PointF(
                     (float)(faceData.corners[i].X * Scale + Dx),
                     (float)(faceData.corners[i].Y * Scale + Dy));
-                res[i] = p;
             }
             return res;
         }
@@ -556,7 +531,6 @@ namespace FXCoreNET
         {
             PointF topLeft;
             PointF bottomRight;
-            RectangleF res;
 
             topLeft = new PointF(1E+06f, 1E+06f);
             bottomRight = new PointF(-1E+06f, -1E+06f);
@@ -573,9 +547,7 @@ namespace FXCoreNET
                     bottomRight.Y = p.Y;
             }
 
-            RectangleF r = new RectangleF(topLeft.X, topLeft.Y, (float)(bottomRight.X - topLeft.X), (float)(bottomRight.Y - topLeft.Y));
-            res = r;
-            return res;
+            return new RectangleF(topLeft.X, topLeft.Y, (float)(bottomRight.X - topLeft.X), (float)(bottomRight.Y - topLeft.Y));
         }
 
         /// <summary>
@@ -586,20 +558,17 @@ namespace FXCoreNET
         {
             int i;
             PointF[] corners = null;
-            PointF[] corriners;
             PointF topLeft;
             PointF bottomRight;
-            RectangleF res;
 
             topLeft = new PointF(1E+06f, 1E+06f);
             bottomRight = new PointF(-1E+06f, -1E+06f);
 
             corners = GetPasteCorners();
 
-            corriners = corners;
-            for (i = 0; i < corriners.Length; ++i)
+            for (i = 0; i < corners.Length; ++i)
             {
-                PointF p = corriners[i];
+                PointF p = corners[i];
                 if (p.X < topLeft.X)
                     topLeft.X = p.X;
                 if (p.Y < topLeft.Y)
@@ -610,9 +579,7 @@ namespace FXCoreNET
                     bottomRight.Y = p.Y;
             }
 
-            RectangleF r = new RectangleF(topLeft.X, topLeft.Y, (float)(bottomRight.X - topLeft.X), (float)(bottomRight.Y - topLeft.Y));
-            res = r;
-            return res;
+            return new RectangleF(topLeft.X, topLeft.Y, (float)(bottomRight.X - topLeft.X), (float)(bottomRight.Y - topLeft.Y));
         }
 
         /// <summary>
