@@ -195,19 +195,19 @@ namespace FXCoreNET
             CultureInfo ci = null;
 
             XmlDocument doc = null;
-            XmlElement eRoot = null;
+            XmlElement eMoo = null;
             XmlElement eFaces = null;
             XmlElement eAnim;
 
             eAnim = null;
 
             doc = new XmlDocument();
-            eRoot = doc.CreateElement("dorriro");
-            doc.AppendChild(eRoot);
-            eRoot.SetAttribute("version", "2.0");
+            eMoo = doc.CreateElement("dorriro");
+            doc.AppendChild(eMoo);
+            eMoo.SetAttribute("version", "2.0");
 
             eFaces = doc.CreateElement("faces");
-            eRoot.AppendChild(eFaces);
+            eMoo.AppendChild(eFaces);
 
             CultureInfo ciUS = new CultureInfo("en-US");
             for (i = 0; i < faces.Count; ++i)
@@ -237,7 +237,7 @@ namespace FXCoreNET
 
             eAnim = doc.CreateElement("anim");
             anim.Serialize(doc, eAnim);
-            eRoot.AppendChild(eAnim);
+            eMoo.AppendChild(eAnim);
 
             doc.Save(fileName);
         }
@@ -247,10 +247,10 @@ namespace FXCoreNET
             FaceData face;
             CultureInfo ci;
             XmlNodeList nodes;
-            XmlElement eRoot;
+            XmlElement eMoo;
             XmlDocument doc = null;
 
-            eRoot = null;
+            eMoo = null;
             nodes = null;
             ci = null;
             face = null;
@@ -261,9 +261,9 @@ namespace FXCoreNET
 
             doc = new XmlDocument();
             doc.Load(fileName);
-            eRoot = doc.DocumentElement;
+            eMoo = doc.DocumentElement;
 
-            nodes = eRoot.SelectNodes("faces/face");
+            nodes = eMoo.SelectNodes("faces/face");
             ci = new CultureInfo("en-US");
             foreach (XmlElement e in nodes)
             {
@@ -284,7 +284,7 @@ namespace FXCoreNET
                 faces[t] = face;
             }
 
-            nodes = eRoot.SelectNodes("anim");
+            nodes = eMoo.SelectNodes("anim");
             // for compatibility from v1.0 to v2.0
             if (nodes.Count > 0)
             {
