@@ -1,148 +1,167 @@
-using System;
-using System.Threading;
+#region Header
+
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
+using SeldaDex;
+
+#endregion
 
 namespace Dorriro
 {
-    public partial class RegistrationForm : Window
+    /// <summary>
+    ///     MyDialog.xaml 的交互逻辑
+    /// </summary>
+    public partial class MyDialog : Window
     {
-        App app = (App)Application.Current;
+        /// <summary>
+        /// Borderless message box whose button labels, fonts and texts come from the app's language
+        /// and font settings.
+        /// </summary>
+        private readonly App app = (App) Application.Current;
+        private readonly string content;
+        private readonly string title;
+        private MessageBoxResult result;
 
-        public RegistrationForm()
+        public MyDialog(string content, string title, MessageBoxButton button)
         {
-            this.InitializeComponent();            
+            InitializeComponent();
+            // Without transparency the 6-pixel shadow margin would show as a blank strip, so it
+            // shrinks to 1.
+            if (!app.UseTransparentWin)
+            {
+                AllowsTransparency = false;
+                Shdw.Margin = new Thickness(1);
+            }
+
+            // Each button set shows only its own buttons.
+            if (button == MessageBoxButton.OK)
+            {
+                btnYes.Visibility = Visibility.Collapsed;
+                btnNo.Visibility = Visibility.Collapsed;
+                btnCancel.Visibility = Visibility.Collapsed;
+                btnOK.Visibility = Visibility.Visible;
+            }
+            else if (button == MessageBoxButton.YesNo)
+            {
+                btnYes.Visibility = Visibility.Visible;
+                btnNo.Visibility = Visibility.Visible;
+                btnCancel.Visibility = Visibility.Collapsed;
+                btnOK.Visibility = Visibility.Collapsed;
+            }
+            else if (button == MessageBoxButton.YesNoCancel)
+            {
+                btnYes.Visibility = Visibility.Visible;
+                btnNo.Visibility = Visibility.Visible;
+                btnCancel.Visibility = Visibility.Visible;
+                btnOK.Visibility = Visibility.Collapsed;
+            }
+            else if (button == MessageBoxButton.OKCancel)
+            {
+                btnYes.Visibility = Visibility.Collapsed;
+                btnNo.Visibility = Visibility.Collapsed;
+                btnCancel.Visibility = Visibility.Visible;
+                btnOK.Visibility = Visibility.Visible;
+            }
+
+            // Stored here and copied into the text blocks on Loaded.
+            this.content = content;
+            this.title = title;
+
+            Title = title;
+
             LocalizeUI();
+        }
+
+        /// <summary>
+        /// Stays at its default (None) if the window closes without any button or Escape.
+        /// </summary>
+        public MessageBoxResult Result
+        {
+            get { return result; }
         }
 
         private void LocalizeUI()
         {
-            FormUtils.LocalizeElement(txtTitle, "Create new account");
+            btnYes.Content = Localize.Instance.Translate("Yes", app.Language);
+            btnNo.Content = Localize.Instance.Translate("No", app.Language);
+            btnOK.Content = Localize.Instance.Translate("OK", app.Language);
+            btnCancel.Content = Localize.Instance.Translate("Cancel", app.Language);
+
+            var fontName = app.DefaultFontName;
+            btnYes.FontFamily = new System.Windows.Media.FontFamily(fontName);
+            btnNo.FontFamily = new System.Windows.Media.FontFamily(fontName);
+            btnOK.FontFamily = new System.Windows.Media.FontFamily(fontName);
+            btnCancel.FontFamily = new System.Windows.Media.FontFamily(fontName);
+            txtContent.FontFamily = new System.Windows.Media.FontFamily(fontName);
+            txtTitle.FontFamily = new System.Windows.Media.FontFamily(fontName);
         }
 
-        // Provide for window drag in absence of window chrome.
-        private void Rectangle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            this.DragMove();
+            result = MessageBoxResult.OK;
+            Close();
         }
+
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            result = MessageBoxResult.Cancel;
+            Close();
+        }
+
+        private void btnYes_Click(object sender, RoutedEventArgs e)
+        {
+            result = MessageBoxResult.Yes;
+            Close();
+        }
+
+        private void btnNo_Click(object sender, RoutedEventArgs e)
+        {
+            result = MessageBoxResult.No;
+            Close();
+        }
+
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            btnRegister.IsEnabled = false;
-        }          
+            txtContent.Text = content;
+            txtTitle.Text = title;
+        }
 
-        private bool IsValidEmail(string email)
+        /// <summary>
+        /// The title bar rectangle is the only drag handle, since WindowStyle is None.
+        /// </summary>
+        private void Rectangle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(@"^([a-zA-Z0-9_\-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})$");
-            System.Text.RegularExpressions.Match match = rx.Match(email);
-            return match.Success;
+            DragMove();
         }
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-        }
-
-        private void btnRegister_Click(object sender, RoutedEventArgs e)
-        {
-            if (!IsValidEmail(txtEmail.Text))
+            // Escape reports Cancel even when the Cancel button is hidden.
+            if (e.Key == Key.Escape)
             {
-                MyDialog.ShowDialog("Create new account", "Please enter a valid email address.", MessageBoxButton.OK, this);
-                return;
+                result = MessageBoxResult.Cancel;
+                this.Close();
             }
-            if (txtPassword.Password != txtPassword2.Password)
-            {
-                MyDialog.ShowDialog("Create new account", "Passwords do not match, please try again.", MessageBoxButton.OK, this);
-                return;
-            }
-            if (txtPassword.Password.Length < 6)
-            {
-                MyDialog.ShowDialog("Create new account", "Password must be at least 6 characters long.", MessageBoxButton.OK, this);
-                return;
-            }
-            // Do registration in back thread
-            txtStatus.Visibility = Visibility.Visible;
-            btnRegister.IsEnabled = false;
-
-            ParameterizedThreadStart threadStart = new ParameterizedThreadStart((object aParams) =>
-            {
-                bool success = false;
-                string errMsg = "";
-                try
-                {
-                    string[] strs = (string[])aParams;
-                    DorriRo_SDK.Account.Instance.Register(strs[0], strs[1], strs[2], strs[3]);
-                    errMsg = "Account created successfully, please login now.";
-                    success = true;
-                }
-                catch (Exception ex)
-                {
-                    errMsg = ex.Message;
-                    System.Diagnostics.Trace.WriteLine(ex.ToString());
-                }
-                this.Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    MyDialog.ShowDialog("Create new account", errMsg, MessageBoxButton.OK, this);
-                    txtStatus.Visibility = Visibility.Collapsed;
-                    btnRegister.IsEnabled = true;
-                    if (success)
-                    {
-                        this.Close();
-                    }
-                }));
-            });
-            Thread t = new Thread(threadStart);
-            t.Start(new string[] { txtFirstName.Text, txtLastName.Text, txtEmail.Text, txtPassword.Password });
         }
 
-        private void RegisterAsync()
+        /// <summary>
+        /// Note the argument order: title comes before msg here, but the constructor takes content
+        /// before title. Both are translated. The call blocks until the dialog closes, and the
+        /// dialog is centred on owner.
+        /// </summary>
+        public static MessageBoxResult ShowDialog(string title, string msg, MessageBoxButton btns, Window owner)
         {
-
+            var app = (App) Application.Current;
+            var msgBox = new MyDialog(Localize.Instance.Translate(msg, app.Language),
+                                      Localize.Instance.Translate(title, app.Language), btns);
+            msgBox.Owner = owner;
+            msgBox.ShowDialog();
+            return msgBox.Result;
         }
 
-        private void passwordBox1_PasswordChanged(object sender, RoutedEventArgs e)
+        private void btnSubmit_Click(object sender, RoutedEventArgs e)
         {
-        }
-
-        private void btnQuit_Click(object sender, RoutedEventArgs e)
-        {
-            this.Close();
-        }
-
-        private void txtForgot_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
-        {
-        }
-
-        private void UpdateUIStates()
-        {
-            btnRegister.IsEnabled = txtFirstName.Text != "" && txtLastName.Text != "" && txtEmail.Text != ""
-                && txtPassword.Password != "" && txtPassword2.Password != "";
-        }
-
-        private void txtFirstName_TextChanged(object sender, TextChangedEventArgs e)
-        {
-            UpdateUIStates();
-        }
-
-        private void txtLastName_TextChanged(object sender, TextChangedEventArgs e)
-        {
-            UpdateUIStates();
-        }
-
-        private void txtEmail_TextChanged(object sender, TextChangedEventArgs e)
-        {
-            UpdateUIStates();
-        }
-
-        private void txtPassword_PasswordChanged(object sender, RoutedEventArgs e)
-        {
-            UpdateUIStates();
-        }
-
-        private void txtPassword2_PasswordChanged(object sender, RoutedEventArgs e)
-        {
-            UpdateUIStates();
         }
     }
 }
