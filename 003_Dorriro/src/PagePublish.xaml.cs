@@ -114,7 +114,7 @@ namespace Dorriro
 
                 if (app.UseD3DImage)
                 {
-                    imgPreview.Source = app.Engine.D3DProcessedImg as System.Windows.Media.ImageSource;
+                    imgPreview.Source = app.Engine.D3DProcessedImg;
                 }
                 else
                 {

@@ -352,8 +352,8 @@ namespace Dorriro
 
                 if (app.UseD3DImage)
                 {
-                    imgPreview.Source = app.Engine.D3DProcessedImg as System.Windows.Media.ImageSource;
-                    imgSrcPreview.Source = app.Engine.D3DSrcImg as System.Windows.Media.ImageSource;
+                    imgPreview.Source = app.Engine.D3DProcessedImg;
+                    imgSrcPreview.Source = app.Engine.D3DSrcImg;
                 }
                 else
                 {
@@ -490,8 +490,8 @@ namespace Dorriro
                 }
                 else
                 {
-                    imgPreview.Source = app.Engine.D3DProcessedImg as System.Windows.Media.ImageSource;
-                    imgSrcPreview.Source = app.Engine.D3DSrcImg as System.Windows.Media.ImageSource;
+                    imgPreview.Source = app.Engine.D3DProcessedImg;
+                    imgSrcPreview.Source = app.Engine.D3DSrcImg;
                 }
 
                 if (btnPlayback.IsChecked == true)
@@ -556,7 +556,7 @@ namespace Dorriro
             FXLayer layer = app.Engine.FindLayer("face");
             if (layer != null)
             {
-                layer.SetPropValue("selected", (object)0);
+                layer.SetPropValue("selected", 0);
             }
 
             faceAnimController.Reset();
@@ -639,7 +639,7 @@ namespace Dorriro
 
                         // Integer percent of scenes loaded. Example: 3 scenes give 33, 66, 100.
                         // The loop body only runs when Count is above zero.
-                        syncForm.Worker.ReportProgress((int)(100 * count / newScenes.Count), "Loading new scenes");
+                        syncForm.Worker.ReportProgress(100 * count / newScenes.Count, "Loading new scenes");
                     }
                 }
             });

@@ -80,7 +80,7 @@ namespace Dorriro
             // The raw level is scaled so that 20000 fills the 0–100 bar, and anything louder is
             // capped at 100. For example, a level of 5000 shows as 25, and 30000 would be 150 but
             // shows as 100.
-            barVolume.Value = (int)Math.Min((audioGraph.GetSoundLevel() * 100 / 20000), 100);
+            barVolume.Value = Math.Min((audioGraph.GetSoundLevel() * 100 / 20000), 100);
         }
 
         /// <summary>
