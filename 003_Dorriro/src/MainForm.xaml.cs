@@ -703,8 +703,7 @@ namespace Dorriro
 
         private void menuFAQ_Click(object sender, RoutedEventArgs e)
         {
-            string file = "http://www.storyapp.example/faq";
-            Process.Start(file);
+            Process.Start("http://www.storyapp.example/faq");
         }
 
         private void menuWebcamSettings_Click(object sender, RoutedEventArgs e)
@@ -916,7 +915,6 @@ namespace Dorriro
 
                 //Open the popup Inbox
                 this.popupInbox.IsOpen = true;
-                int count = this.listNotifications.Items.Count;
             }
         }
 

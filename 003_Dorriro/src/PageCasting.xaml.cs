@@ -31,8 +31,6 @@ namespace Dorriro
 
         public void LocalizeUI()
         {
-            string font = app.DefaultFontName;
-
             FormUtils.LocalizeElement(txtEnableCollab, "Enable Collaboration");
         }
 
@@ -300,7 +298,6 @@ namespace Dorriro
 
         private void btnAdd_Loaded(object sender, RoutedEventArgs e)
         {
-            App app = (App)Application.Current;
             (sender as Button).Content = Localize.Instance.Translate("Add Actor", app.Language);
         }
 

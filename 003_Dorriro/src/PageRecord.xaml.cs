@@ -672,7 +672,6 @@ namespace Dorriro
         /// </summary>
         private void Engine_OnFrameProcessed(Bitmap frame)
         {
-            App app = (App)Application.Current;
             if (state == UIState.Record)
             {
                 FXCoreNET.FaceData face = new FaceData();
@@ -1062,7 +1061,6 @@ namespace Dorriro
 
         private void Page_PreviewKeyUp(object sender, KeyEventArgs e)
         {
-            App app = (App)Application.Current;
             Logger.Instance.Log("key pressed: " + e.Key);
 
             if (e.Key == Key.F5)

@@ -82,8 +82,7 @@ namespace Dorriro
             }
 
             // The path is quoted so that spaces in it do not split the /select argument.
-            string s = "/select, \"" + filePath + "\"";
-            Process.Start("explorer.exe", s);
+            Process.Start("explorer.exe", "/select, \"" + filePath + "\"");
         }
 
         private void btnWatch_Click(object sender, RoutedEventArgs e)
