@@ -91,8 +91,8 @@ namespace Dorriro
                 rowAccount.Visibility = Visibility.Hidden;
                 try
                 {
-                    System.Security.Principal.IIdentity ii = System.Security.Principal.WindowsIdentity.GetCurrent();
-                    string name = ii.Name;
+                    System.Security.Principal.IIdentity identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+                    string name = identity.Name;
                     string[] tokens = name.Split(new char[] { '\\', '/' });
                     if (tokens.Length > 0)
                         txtName.Text = tokens[tokens.Length - 1];

@@ -119,8 +119,8 @@ namespace Dorriro
             menuFAQ.Header = Localize.Instance.Translate("FAQ", app.Language);
             menuSubmitBugs.Header = Localize.Instance.Translate("Submit Error Report", app.Language);
 
-            string language = app.DefaultFontName;
-            FontFamily family = new FontFamily(language);
+            string fontName = app.DefaultFontName;
+            FontFamily family = new FontFamily(fontName);
 
             this.txtTitle.FontFamily = family;
 
@@ -133,7 +133,7 @@ namespace Dorriro
                 }
             }
 
-            menuSettings.FontFamily = new FontFamily(language);
+            menuSettings.FontFamily = new FontFamily(fontName);
             foreach (object obj in menuSettings.Items)
             {
                 if (obj is MenuItem)

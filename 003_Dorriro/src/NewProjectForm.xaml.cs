@@ -60,13 +60,13 @@ namespace Dorriro
 		{
 			// With a save path of C:\Projects and the name Trip, the folder becomes
 			// C:\Projects\Trip\.
-			string projectFolder = Properties.Settings.Default.SavePath;
-			if (!projectFolder.EndsWith("\\"))
-				projectFolder += "\\";
+			string savePath = Properties.Settings.Default.SavePath;
+			if (!savePath.EndsWith("\\"))
+				savePath += "\\";
 			// These fields are set before validation, so ProjectName and ProjectFolder are
 			// meaningful only after DialogResult is true.
 			projectName = txtName.Text;
-			this.projectFolder =  projectFolder + projectName + "\\";
+			this.projectFolder =  savePath + projectName + "\\";
 
 			// These characters are not allowed in Windows file names.
 			string badChars = "\\/:*?\"<>|";

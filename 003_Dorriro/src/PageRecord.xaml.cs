@@ -925,7 +925,7 @@ namespace Dorriro
         }
 
         /// <summary>
-        /// Rebuilds the preview graph and restores the face path, then reuses FinalizeRecodingDone
+        /// Rebuilds the preview graph and restores the face path, then reuses FinalizeRecordingDone
         /// to reset the saving UI and state.
         /// </summary>
         private void StartRecordFailed()
@@ -942,7 +942,7 @@ namespace Dorriro
                 app.GraphBuilder.BuildGraph(app.WebcamWidth, app.WebcamHeight);
                 recordManager.StartPreview(currentScene.Scene);
                 currentScene.FacePath = savedFacePath;
-                FinalizeRecodingDone();
+                FinalizeRecordingDone();
             }
             catch (Exception ex)
             {
@@ -1019,10 +1019,10 @@ namespace Dorriro
 
             // Queued even after an exception, so the saving animation always stops and the buttons
             // come back.
-            this.Dispatcher.BeginInvoke(new NoArgDelegate(this.FinalizeRecodingDone));
+            this.Dispatcher.BeginInvoke(new NoArgDelegate(this.FinalizeRecordingDone));
         }
 
-        private void FinalizeRecodingDone()
+        private void FinalizeRecordingDone()
         {
             Logger.Instance.Log(DateTime.Now.ToString("hh:mm:ss.ff") + " FinalizeRecordingDone");            
             
@@ -1193,7 +1193,7 @@ namespace Dorriro
             if (!app.UseD3DImage)
             {
                 // Hidden for the same reason as during the countdown, so the saving text is
-                // visible. FinalizeRecodingDone shows it again.
+                // visible. FinalizeRecordingDone shows it again.
                 windowsFormsHost1.Visibility = Visibility.Hidden;
             }
 

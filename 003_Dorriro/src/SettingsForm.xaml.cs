@@ -171,20 +171,20 @@ namespace Dorriro
                 return;
             }
 
-            string tmp = this.txtStoriesFolder.Text;
+            string storiesFolder = this.txtStoriesFolder.Text;
             if (this.chkDefaultFolder.IsChecked==false)
             {
-                if (tmp == "")
+                if (storiesFolder == "")
                 {
                     MyDialog.ShowDialog("Invalid Stories Folder", "Please enter Stories Folder or check \"Use Default Stories Folder\" option.", MessageBoxButton.OK, this);
                     return;
                 }
 
-                if (!System.IO.Directory.Exists(tmp))
+                if (!System.IO.Directory.Exists(storiesFolder))
                 {
                     try
                     {
-                        System.IO.Directory.CreateDirectory(tmp);
+                        System.IO.Directory.CreateDirectory(storiesFolder);
                     }
                     catch (Exception ex)
                     {
@@ -196,12 +196,12 @@ namespace Dorriro
             }
             else
             {
-                tmp = "";
+                storiesFolder = "";
             }
 
-            if (tmp != DorriRo_SDK.Globals.Instance.StoriesFolder)
+            if (storiesFolder != DorriRo_SDK.Globals.Instance.StoriesFolder)
             {
-                DorriRo_SDK.Globals.Instance.StoriesFolder = tmp;
+                DorriRo_SDK.Globals.Instance.StoriesFolder = storiesFolder;
             }
 
             //check disk space
