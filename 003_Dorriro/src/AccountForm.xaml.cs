@@ -78,7 +78,7 @@ namespace Dorriro
             {
                 MyDialog.ShowDialog("Sign in", "Wrong user name or password, please try again. If you forget your password you can visit DorriRo.com website to retrieve it.", MessageBoxButton.OK, this);
             }
-            app.SavePassword = chkSavePassword.IsChecked.GetValueOrDefault() && chkSavePassword.IsChecked.HasValue;
+            app.SavePassword = chkSavePassword.IsChecked == true;
             app.SaveSettings();
         }
 

@@ -53,7 +53,7 @@ namespace Dorriro
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            app.UseVMR9 = chkVMR.IsChecked.GetValueOrDefault() && chkVMR.IsChecked.HasValue;
+            app.UseVMR9 = chkVMR.IsChecked == true;
             app.SaveSettings();
             this.DialogResult = true;
         }

@@ -72,8 +72,8 @@ namespace Dorriro
 
         private void btnPublish_Click(object sender, RoutedEventArgs e)
         {
-            if (rbLocal.IsChecked.GetValueOrDefault() && rbLocal.IsChecked.HasValue) local = true;
-            else if (rbPortfolio.IsChecked.GetValueOrDefault() && rbPortfolio.IsChecked.HasValue) portfolio = true;
+            if (rbLocal.IsChecked == true) local = true;
+            else if (rbPortfolio.IsChecked == true) portfolio = true;
             else local = portfolio = true;
             this.DialogResult = true;
         }
