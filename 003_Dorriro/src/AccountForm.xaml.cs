@@ -78,7 +78,7 @@ namespace Dorriro
             {
                 MyDialog.ShowDialog("Sign in", "Wrong user name or password, please try again. If you forget your password you can visit DorriRo.com website to retrieve it.", MessageBoxButton.OK, this);
             }
-            app.SavePassword = chkSavePassword.IsChecked.GetValueOrDefault() && chkSavePassword.IsChecked.HasValue;
+            app.SavePassword = chkSavePassword.IsChecked == true;
             app.SaveSettings();
         }
 
@@ -91,8 +91,8 @@ namespace Dorriro
                 rowAccount.Visibility = Visibility.Hidden;
                 try
                 {
-                    System.Security.Principal.IIdentity ii = System.Security.Principal.WindowsIdentity.GetCurrent();
-                    string name = ii.Name;
+                    System.Security.Principal.IIdentity identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+                    string name = identity.Name;
                     string[] tokens = name.Split(new char[] { '\\', '/' });
                     if (tokens.Length > 0)
                         txtName.Text = tokens[tokens.Length - 1];

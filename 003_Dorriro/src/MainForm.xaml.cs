@@ -119,8 +119,8 @@ namespace Dorriro
             menuFAQ.Header = Localize.Instance.Translate("FAQ", app.Language);
             menuSubmitBugs.Header = Localize.Instance.Translate("Submit Error Report", app.Language);
 
-            string language = app.DefaultFontName;
-            FontFamily family = new FontFamily(language);
+            string fontName = app.DefaultFontName;
+            FontFamily family = new FontFamily(fontName);
 
             this.txtTitle.FontFamily = family;
 
@@ -133,7 +133,7 @@ namespace Dorriro
                 }
             }
 
-            menuSettings.FontFamily = new FontFamily(language);
+            menuSettings.FontFamily = new FontFamily(fontName);
             foreach (object obj in menuSettings.Items)
             {
                 if (obj is MenuItem)
@@ -703,8 +703,7 @@ namespace Dorriro
 
         private void menuFAQ_Click(object sender, RoutedEventArgs e)
         {
-            string file = "http://www.storyapp.example/faq";
-            Process.Start(file);
+            Process.Start("http://www.storyapp.example/faq");
         }
 
         private void menuWebcamSettings_Click(object sender, RoutedEventArgs e)
@@ -916,7 +915,6 @@ namespace Dorriro
 
                 //Open the popup Inbox
                 this.popupInbox.IsOpen = true;
-                int count = this.listNotifications.Items.Count;
             }
         }
 

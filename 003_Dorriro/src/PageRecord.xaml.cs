@@ -352,8 +352,8 @@ namespace Dorriro
 
                 if (app.UseD3DImage)
                 {
-                    imgPreview.Source = app.Engine.D3DProcessedImg as System.Windows.Media.ImageSource;
-                    imgSrcPreview.Source = app.Engine.D3DSrcImg as System.Windows.Media.ImageSource;
+                    imgPreview.Source = app.Engine.D3DProcessedImg;
+                    imgSrcPreview.Source = app.Engine.D3DSrcImg;
                 }
                 else
                 {
@@ -490,8 +490,8 @@ namespace Dorriro
                 }
                 else
                 {
-                    imgPreview.Source = app.Engine.D3DProcessedImg as System.Windows.Media.ImageSource;
-                    imgSrcPreview.Source = app.Engine.D3DSrcImg as System.Windows.Media.ImageSource;
+                    imgPreview.Source = app.Engine.D3DProcessedImg;
+                    imgSrcPreview.Source = app.Engine.D3DSrcImg;
                 }
 
                 if (btnPlayback.IsChecked == true)
@@ -556,7 +556,7 @@ namespace Dorriro
             FXLayer layer = app.Engine.FindLayer("face");
             if (layer != null)
             {
-                layer.SetPropValue("selected", (object)0);
+                layer.SetPropValue("selected", 0);
             }
 
             faceAnimController.Reset();
@@ -639,7 +639,7 @@ namespace Dorriro
 
                         // Integer percent of scenes loaded. Example: 3 scenes give 33, 66, 100.
                         // The loop body only runs when Count is above zero.
-                        syncForm.Worker.ReportProgress((int)(100 * count / newScenes.Count), "Loading new scenes");
+                        syncForm.Worker.ReportProgress(100 * count / newScenes.Count, "Loading new scenes");
                     }
                 }
             });
@@ -672,7 +672,6 @@ namespace Dorriro
         /// </summary>
         private void Engine_OnFrameProcessed(Bitmap frame)
         {
-            App app = (App)Application.Current;
             if (state == UIState.Record)
             {
                 FXCoreNET.FaceData face = new FaceData();
@@ -926,7 +925,7 @@ namespace Dorriro
         }
 
         /// <summary>
-        /// Rebuilds the preview graph and restores the face path, then reuses FinalizeRecodingDone
+        /// Rebuilds the preview graph and restores the face path, then reuses FinalizeRecordingDone
         /// to reset the saving UI and state.
         /// </summary>
         private void StartRecordFailed()
@@ -943,7 +942,7 @@ namespace Dorriro
                 app.GraphBuilder.BuildGraph(app.WebcamWidth, app.WebcamHeight);
                 recordManager.StartPreview(currentScene.Scene);
                 currentScene.FacePath = savedFacePath;
-                FinalizeRecodingDone();
+                FinalizeRecordingDone();
             }
             catch (Exception ex)
             {
@@ -1020,10 +1019,10 @@ namespace Dorriro
 
             // Queued even after an exception, so the saving animation always stops and the buttons
             // come back.
-            this.Dispatcher.BeginInvoke(new NoArgDelegate(this.FinalizeRecodingDone));
+            this.Dispatcher.BeginInvoke(new NoArgDelegate(this.FinalizeRecordingDone));
         }
 
-        private void FinalizeRecodingDone()
+        private void FinalizeRecordingDone()
         {
             Logger.Instance.Log(DateTime.Now.ToString("hh:mm:ss.ff") + " FinalizeRecordingDone");            
             
@@ -1062,7 +1061,6 @@ namespace Dorriro
 
         private void Page_PreviewKeyUp(object sender, KeyEventArgs e)
         {
-            App app = (App)Application.Current;
             Logger.Instance.Log("key pressed: " + e.Key);
 
             if (e.Key == Key.F5)
@@ -1195,7 +1193,7 @@ namespace Dorriro
             if (!app.UseD3DImage)
             {
                 // Hidden for the same reason as during the countdown, so the saving text is
-                // visible. FinalizeRecodingDone shows it again.
+                // visible. FinalizeRecordingDone shows it again.
                 windowsFormsHost1.Visibility = Visibility.Hidden;
             }
 
