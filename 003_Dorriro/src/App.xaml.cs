@@ -299,15 +299,15 @@ namespace Dorriro {
                 dir += "\\";
             }
 
-            var allStories = new ListStory();
+            var stories = new ListStory();
             foreach (var story in this.MyStories) {
-                allStories.Add(story);
+                stories.Add(story);
             }
             foreach (var story in this.RetoldStories) {
-                allStories.Add(story);
+                stories.Add(story);
             }
 
-            var projectSource = ProjectsLoader3.Load(dir, allStories).ToList();
+            var projectSource = ProjectsLoader3.Load(dir, stories).ToList();
             this.projects.Clear();
             foreach (var project in projectSource) {
                 if (project.IsRemote) {
@@ -371,8 +371,8 @@ namespace Dorriro {
                 }
             }
 
-            var projectManager = new RemoteProjectManager();
-            projectManager.MergeList(projects, remoteProjects);
+            var remoteProjectManager = new RemoteProjectManager();
+            remoteProjectManager.MergeList(projects, remoteProjects);
         }
 
         public void InitializeEngine() {
@@ -786,8 +786,8 @@ namespace Dorriro {
                         doc = new XDocument(new XElement("stories"));
                     }
                     Logger.Instance.Log("Before install stories Count: " + doc.Descendants("story").Count());
-                    var shortDoc = XDocument.Load(StoriesInstallFile);
-                    foreach (var elem in shortDoc.Descendants("story")) {
+                    var installDoc = XDocument.Load(StoriesInstallFile);
+                    foreach (var elem in installDoc.Descendants("story")) {
                         var file = elem.Attribute("file").Value;
                         var hash = "";
                         if (elem.Attribute("code") != null) {
@@ -938,7 +938,7 @@ namespace Dorriro {
 
                 Logger.Instance.Log("PublishURL: " + DorriRo_SDK.Globals.Instance.FileServerURL);
 
-                SeldaDex.Casting.PhotoUnknown = (BitmapSource)LoadBitmapResource("Profile.png", true);
+                SeldaDex.Casting.PhotoUnknown = LoadBitmapResource("Profile.png", true);
                 SeldaDex.Story.DefaultIntroClip = AppDomain.CurrentDomain.BaseDirectory + "dorriro_intro.wmv";
 
                 this.AutoInstallStories();
@@ -1032,14 +1032,14 @@ namespace Dorriro {
 
         public void LoadFriendList() {
             var api = new UserAPI(Account.Instance.UserName, Account.Instance.Password);
-            List<RemoteUser> ff = api.GetFriends();
-            Logger.Instance.Log("GetFriends API count = " + ff.Count);
-            ff = ff.OrderBy(f => f.Fullname).ToList();
+            List<RemoteUser> friendList = api.GetFriends();
+            Logger.Instance.Log("GetFriends API count = " + friendList.Count);
+            friendList = friendList.OrderBy(f => f.Fullname).ToList();
             myself = api.GetUserProfile(Account.Instance.UserName);
             myself.ImageProfile = imgProfile;
-            ff.Insert(0, myself);
+            friendList.Insert(0, myself);
             
-            friends = ff;
+            friends = friendList;
             
         }
 
