@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Windows.Input;
 using System.Drawing;
 using System.Windows;
 using System.Windows.Automation;
@@ -128,12 +127,12 @@ namespace Dorriro.Controllers
       if (!faceSelected) return;
       mouseDown = true;
 
-      RectangleF a = pasteFaceRect;
+      RectangleF rect = pasteFaceRect;
 
-      PointF topLeft = new PointF(a.Left * (float)preview.Width, a.Top * (float)preview.Height);
-      PointF btmLeft = new PointF(a.Left * (float)preview.Width, a.Bottom * (float)preview.Height);
-      PointF topRight = new PointF(a.Right * (float)preview.Width, a.Top * (float)preview.Height);
-      PointF btmRight = new PointF(a.Right * (float)preview.Width, a.Bottom * (float)preview.Height);
+      PointF topLeft = new PointF(rect.Left * (float)preview.Width, rect.Top * (float)preview.Height);
+      PointF btmLeft = new PointF(rect.Left * (float)preview.Width, rect.Bottom * (float)preview.Height);
+      PointF topRight = new PointF(rect.Right * (float)preview.Width, rect.Top * (float)preview.Height);
+      PointF btmRight = new PointF(rect.Right * (float)preview.Width, rect.Bottom * (float)preview.Height);
 
       isMoving = false;
       isResizing = false;
@@ -141,7 +140,7 @@ namespace Dorriro.Controllers
       if (Distance(ptMouse, topLeft) < 7 || Distance(ptMouse, btmLeft) < 7 || Distance(ptMouse, topRight) < 7 || Distance(ptMouse, btmRight) < 7)
       {
         isResizing = true;
-        refPoint = new PointF((a.Left + a.Right) * 0.5f * (float)preview.Width, (a.Top + a.Bottom) * 0.5f * (float)preview.Height);
+        refPoint = new PointF((rect.Left + rect.Right) * 0.5f * (float)preview.Width, (rect.Top + rect.Bottom) * 0.5f * (float)preview.Height);
       }
       else if (ptMouse.X > topLeft.X && ptMouse.Y > topLeft.Y && ptMouse.X < btmRight.X && ptMouse.Y < btmRight.Y)
       {
