@@ -74,11 +74,11 @@ namespace Dorriro.Controllers
 
                     if (list.Count > 0)
                     {
-                        foreach (Notification no in list)
+                        foreach (Notification noti in list)
                         {
-                            if (no.RemoteProject != null)
+                            if (noti.RemoteProject != null)
                             {
-                                Notifications.Insert(0, no);
+                                Notifications.Insert(0, noti);
                             }
                         }
                         ret = true;
@@ -130,9 +130,9 @@ namespace Dorriro.Controllers
             SetRemoteProjects(initNotifications);
 
             List<Notification> list = Format(initNotifications);
-            foreach (Notification no in list)
+            foreach (Notification noti in list)
             {
-                notifications.Add(no);
+                notifications.Add(noti);
             }
         }
 

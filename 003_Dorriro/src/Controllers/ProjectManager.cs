@@ -54,9 +54,9 @@ namespace Dorriro.Controllers
                     // change the collection being enumerated.
                     List<Notification> related_notifications = app.MessageManager.Notifications.Where(noti => noti.RemoteProject == rp).ToList();
                     Trace.WriteLine("related notifications: " + related_notifications.Count);
-                    foreach (Notification no in related_notifications)
+                    foreach (Notification noti in related_notifications)
                     {
-                        app.MessageManager.Notifications.Remove(no);
+                        app.MessageManager.Notifications.Remove(noti);
                     }
                 }
                 catch (Exception ex)
@@ -182,7 +182,7 @@ namespace Dorriro.Controllers
 
                 pf.Worker.DoWork += (sender, e) =>
                 {
-                    DateTime sst = DateTime.Now;
+                    DateTime startTime = DateTime.Now;
 
                     // Recorded scenes are counted first to get the progress total. With zero, the
                     // loop is skipped, which avoids dividing by zero.
@@ -232,7 +232,7 @@ namespace Dorriro.Controllers
                         Trace.WriteLine(ex.Message);
                     }
 
-                    Trace.WriteLine("Resources loading time: " + (DateTime.Now - sst).TotalSeconds.ToString());
+                    Trace.WriteLine("Resources loading time: " + (DateTime.Now - startTime).TotalSeconds.ToString());
                 };
 
                 pf.ShowDialog();
