@@ -80,8 +80,8 @@ namespace Dorriro.Controllers
 					int p = (int)(percent * 100 + 0.5);
 					if (p > lastProgress)
 					{
-						var app2 = Application.Current as App;
-						string statusMsg = Localize.Instance.Translate("Publishing, please wait... ", app2.Language);
+						var app = Application.Current as App;
+						string statusMsg = Localize.Instance.Translate("Publishing, please wait... ", app.Language);
 						statusMsg +=  (sceneInd < publishScenes.Count? publishScenes[sceneInd].Name : "");
 						form.Worker.ReportProgress(p, statusMsg);
 					}
@@ -382,13 +382,12 @@ namespace Dorriro.Controllers
 			try
 			{
 				string ret = NetworkUtils.PostRequest(Globals.Instance.PostVideoURL, nvc);
-				JObject rss = JObject.Parse(ret);
+				JObject reply = JObject.Parse(ret);
 				// A reply without "status" or with a non-integer id throws into the catch below,
 				// so 0 is returned.
-				if (rss["status"].ToString() == "ok")
+				if (reply["status"].ToString() == "ok")
 				{
-					int id = int.Parse(rss["id"].ToString());
-					return id; 
+					return int.Parse(reply["id"].ToString());
 				}
 				else
 				{
