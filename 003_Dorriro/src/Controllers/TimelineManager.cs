@@ -114,8 +114,7 @@ namespace Dorriro.Controllers
             }
             else if (app.CurrentProject.Story.IsMalay)
             {
-                string s = content.Replace("|", "");
-                return s;
+                return content.Replace("|", "");
             }
             else
             {
@@ -238,7 +237,6 @@ namespace Dorriro.Controllers
         {
             DateTime now = DateTime.Now;
             Trace.WriteLine(now.ToString("hh:mm:ss.ff") + " AddClipsToTimeline");
-            DateTime begin = DateTime.Now;
             timelineBuilder.RemoveAllTracks();
             timelineBuilder.AddVideoTrack();
             timelineBuilder.AddAudioTrack();
@@ -278,16 +276,16 @@ namespace Dorriro.Controllers
                         // video clip with the same file. Example: scenes 2 to 4 using a.mp3 and
                         // scene 5 using b.mp3 give a.mp3 from scene 2's start to scene 5's start,
                         // then b.mp3 from scene 5.
-                        bool applyChunkMusicIfHasContinue = true;
+                        bool applyChunkMusic = true;
                         if (i + 1 < pscenes.Count)
                         {
                             var nextPScene = pscenes[i + 1];
                             if (nextPScene.Type == SceneType.Story && nextPScene.ProjectScene.Scene.MusicFile == pscene.ProjectScene.Scene.MusicFile)
                             {
-                                applyChunkMusicIfHasContinue = false;
+                                applyChunkMusic = false;
                             }
                         }
-                        if (applyChunkMusicIfHasContinue)
+                        if (applyChunkMusic)
                         {
                             // The final scene's music runs to the end of the timeline.
                             double stopTime = timelineBuilder.GetTotalTime();
