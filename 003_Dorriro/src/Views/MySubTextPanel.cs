@@ -147,7 +147,7 @@ namespace Dorriro.Views
                 // after a piece whose text starts with an alphanumeric character. These rules are
                 // skipped for Chinese and Tamil, and they only apply to StackPanel pieces, whose
                 // Tag holds their text.
-                bool canBorken = true;
+                bool canBreak = true;
 
                 // Avoid borking at some punctuation like "?" and next word
 
@@ -161,7 +161,7 @@ namespace Dorriro.Views
                     {
                         if (PunctMarks.Contains(text[0]))
                         {
-                            canBorken = false;
+                            canBreak = false;
                         }
 
                         if (i > 0 && children[i - 1] is StackPanel)
@@ -172,16 +172,16 @@ namespace Dorriro.Views
                             {
                                 if (IsAlphaNumeric(prevText[0]))
                                 {
-                                    canBorken = false;
+                                    canBreak = false;
                                 }
                             }
                         }
                     }
                 }
 
-                // Going past the full width forces a break whatever canBorken says, while passing
+                // Going past the full width forces a break whatever canBreak says, while passing
                 // the balanced width breaks only where allowed.
-                if ((lineSize.Width > widthOfRow && canBorken != false)  || 
+                if ((lineSize.Width > widthOfRow && canBreak != false)  || 
                      desired.Width + lineSize.Width > arrangeBounds.Width) //need to switch to another line
                 {
                     ArrangeRow(elems, instanceSize);
