@@ -278,14 +278,14 @@ namespace Dorriro.Views
         {
           if (block is System.Windows.Controls.StackPanel)
           {
-            System.Windows.Controls.Panel tb = block as System.Windows.Controls.Panel;
-            if (tb.Tag != null)
+            System.Windows.Controls.Panel wordPanel = block as System.Windows.Controls.Panel;
+            if (wordPanel.Tag != null)
             {
-              string word = (tb.Tag as string).ToLower();
+              string word = (wordPanel.Tag as string).ToLower();
               if (Dictionary.ContainsKey(word))
               {
-                tb.Cursor = System.Windows.Input.Cursors.Hand;
-                tb.MouseLeftButtonUp += new MouseButtonEventHandler(tb_MouseLeftButtonUp);
+                wordPanel.Cursor = System.Windows.Input.Cursors.Hand;
+                wordPanel.MouseLeftButtonUp += new MouseButtonEventHandler(wordPanel_MouseLeftButtonUp);
               }
               else if (word.Trim(new char[]{' ', ',', '.', ';', '?', '!'}) != "")
               {
@@ -363,10 +363,10 @@ namespace Dorriro.Views
       }
     }
 
-    private void tb_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    private void wordPanel_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-      Panel b = (Panel)sender;
-      string str = (string)b.Tag;
+      Panel wordPanel = (Panel)sender;
+      string word = (string)wordPanel.Tag;
       try
       {
         SolidColorBrush brushColor = new SolidColorBrush();
@@ -376,11 +376,11 @@ namespace Dorriro.Views
         anim.To = Colors.Transparent;
         anim.Duration = TimeSpan.FromMilliseconds(2000);
         brushColor.BeginAnimation(SolidColorBrush.ColorProperty, anim);
-        b.Background = brushColor;
+        wordPanel.Background = brushColor;
 
 
         if (WordClicked != null)
-          WordClicked(b, new WordClickedEventArgs(str));
+          WordClicked(wordPanel, new WordClickedEventArgs(word));
 
       }
       catch (Exception err)
