@@ -29,7 +29,7 @@ namespace Dorriro.Views
             InitializeComponent();
             btnPause.Visibility = System.Windows.Visibility.Collapsed;
             // posTimer keeps the Windows Forms default Interval of 100 ms.
-            posTimer.Tick += updateTimer_Tick;
+            posTimer.Tick += posTimer_Tick;
             refreshTimer.Interval = 100;
             refreshTimer.Tick += refreshTimer_Tick;
         }
@@ -165,7 +165,7 @@ namespace Dorriro.Views
             }
         }
 
-        private void updateTimer_Tick(object sender, EventArgs e)
+        private void posTimer_Tick(object sender, EventArgs e)
         {
             // The graph has stopped by itself, so the timers switch back to refresh mode.
             if (!timelineBuilder.IsRunning)
