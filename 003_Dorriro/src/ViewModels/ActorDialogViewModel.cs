@@ -46,18 +46,18 @@ namespace Dorriro.ViewModels
                 // Every space-separated term must be a case-insensitive prefix of some word of the
                 // full name, in any order. For example, "sm jo" matches "John Smith". A double
                 // space yields an empty term, which matches any word.
-                String[] tSearchText = searchText.ToLower().Split(' ');
+                String[] searchTerms = searchText.ToLower().Split(' ');
                 foreach (RemoteUser user in app.Friends)
                 {
                     int count = 0;
 
                     String[] fullname = user.Fullname.ToLower().Split(' ');
 
-                    foreach (String tSearchString in tSearchText)
+                    foreach (String searchTerm in searchTerms)
                     {
                         foreach (String fullnameString in fullname)
                         {
-                            if (fullnameString.StartsWith(tSearchString))
+                            if (fullnameString.StartsWith(searchTerm))
                             {
                                 count++;
                                 // A term counts at most once, and two terms may match the same
@@ -67,7 +67,7 @@ namespace Dorriro.ViewModels
                         }
                     }
 
-                    if (count == tSearchText.Length)
+                    if (count == searchTerms.Length)
                     {
                         filteredMembers.Add(user);
                     }
