@@ -195,12 +195,11 @@ namespace Dorriro
             if (m.Success)
             {
                 var h = int.Parse(m.Groups["h"].Value);
-                var m1 = int.Parse(m.Groups["m"].Value);
+                var min = int.Parse(m.Groups["m"].Value);
                 var s = int.Parse(m.Groups["s"].Value);
                 var ms = int.Parse(m.Groups["ms"].Value);
 
-                var t = h*3600 + m1*60 + s + ms*0.01;
-                return t;
+                return h*3600 + min*60 + s + ms*0.01;
             }
             return -1;
         }
