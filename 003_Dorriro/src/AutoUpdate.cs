@@ -63,8 +63,8 @@ namespace Dorriro
             {
                 Assembly assembly= Assembly.GetExecutingAssembly();
                 AssemblyName assemblyName= assembly.GetName();
-                FileVersionInfo fieVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-                version = fieVersion.FileMajorPart + "." + fieVersion.FileMinorPart+"."+fieVersion.FileBuildPart;
+                FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
+                version = fileVersion.FileMajorPart + "." + fileVersion.FileMinorPart+"."+fileVersion.FileBuildPart;
             }
             catch (Exception e)
             {
