@@ -743,7 +743,7 @@ namespace Dorriro
                 btnStopReadAll.Visibility = (state == UIState.ReadAll) ? Visibility.Visible : Visibility.Collapsed;
                 // Overrides the EnableNavigation call above. Navigation is off during Record and
                 // Read All.
-                mainForm.EnableNavigation((state != UIState.Record && state != UIState.ReadAll) ? true : false);                
+                mainForm.EnableNavigation(state != UIState.Record && state != UIState.ReadAll);                
                 
                 listScenes.IsEnabled = !((state == UIState.Record) || (state == UIState.ReadAll));
 

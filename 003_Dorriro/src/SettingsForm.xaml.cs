@@ -252,7 +252,7 @@ namespace Dorriro
                 System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy(app.ProxyAddress, app.ProxyPort);
             }
 
-            app.UseD3DImage = (chkWinXP.IsChecked == true) ? false : true;
+            app.UseD3DImage = chkWinXP.IsChecked != true;
 
             string lang = LanguageToCode(listLanguage.SelectedValue.ToString());
 
